@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 
-using AlbeRo.Viper.DriverInterface;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface;
+using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoApi;
 using ViperExceptions;
@@ -154,9 +154,9 @@ namespace AlgoDallariaIs25
             PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
             // Order matters: ConstructOperationQueue takes PreRegionOperations[0] as the power
             // step and [1] as the config step, and PostRegionOperations[0] as the final step.
-            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ClearStatusRegister(FpgaApiV04, Parameters, 0));
-            PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters, 0));
+            PreRegionOperations.Add(new AlgoIs25IdCheckOperation(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoIs25ClearStatusRegister(FpgaApiV04, Parameters, 0));
+            PostRegionOperations.Add(new AlgoIs25StatusRegister(FpgaApiV04, Parameters, 0));
             // NumberOfOtpPages is passed as it stands at Init; nothing shown sets it, so it is 0
             // unless assigned before Init.
             EraseOperation = new AlgoIs25Erase(FpgaApiV04, Parameters, NumberOfOtpPages);
@@ -194,22 +194,22 @@ namespace AlgoDallariaIs25
             int jobOp = Convert.ToInt32(JobProcessEnum);
 
             // Take in operation selected, enqueue only what you see fit
-            if (type == ExecutionFlowType.POWER_SELECTED_OPERATION)
+            if (type == ExecutionFlowType.JobProcess)
             {
                 // POWER MODES - Program, Verify, Blank Check and Read
-                Parameters.JobOperation = jobOp == 0 ? JobOperation.PROGRAM : JobOperation.LOAD;
+                Parameters.JobOperation = jobOp == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 //enqueue power up
                 if (PreRegionOperations[0].Enabled)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.POWER, PreRegionOperations[0], null)); //power up bit
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[0], null)); //power up bit
                 }
 
                 // The config step is only queued when programming, so read jobs leave the status
                 // register untouched.
-                if (Parameters.JobOperation == JobOperation.PROGRAM)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.POWER, PreRegionOperations[1], null)); //config verify
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[1], null)); //config verify
                 }
 
                 // Create Section for Blank Check Erase Verify and Check Section Enable conditions for Erase, Blank Check and Verify
@@ -218,21 +218,21 @@ namespace AlgoDallariaIs25
                 // Erase Operations
                 if (jobEnableCondition == 4)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DEVICE_ID_CHECK, null, new int[] { 0 }));  // Addtional ID Check for erase process only 
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));  // Addtional ID Check for erase process only 
                 }
 
 
                 // Check if Erase Conditions is set
                 if (jobEnableCondition == 4 || jobEnableCondition == 3 || jobEnableCondition == 1)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DEVICE_ERASE_ALL, EraseOperation, null));  // Erase then Blank Check
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));  // Erase then Blank Check
                 }
 
 
                 // Do Verify alone or Verify after Blank Check or Erase
                 if (jobEnableCondition == 4 || jobEnableCondition == 3 || jobEnableCondition == 2)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.CHECK_ALL_REGION_OPERATION, null, new int[] { 0 }));  // Verify after erase and duing Blank Check
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.CrcCheck, null, new int[] { 0 }));  // Verify after erase and duing Blank Check
                 }
 
 
@@ -245,27 +245,27 @@ namespace AlgoDallariaIs25
                         case 0: // Program
                             // Program is followed by a load of the same region, so every write is
                             // read back.
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.RUN_OPERATION, null, new int[] { 0 }));
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.LOAD_OPERATION, null, new int[] { 0 }));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[] { 0 }));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));
                             break;
                         case 1: // Read
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.LOAD_OPERATION, null, new int[] { 0 }));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.DEVICE_SELECTED_OPERATION)
+            else if (type == ExecutionFlowType.ProcessRegions)
             {
                 // DEVICE MODE - run the selected device operations without programming the memory
-                Parameters.JobOperation = JobOperation.READ;
+                Parameters.JobOperation = JobOperation.None;
 
                 //enqueue power up
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.POWER, PreRegionOperations[0], null)); //power
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[0], null)); //power
 
                 //device selected 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DEVICE_OPERATION, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionProcessing, null, enabledRegions));
 
                 }
                 else
@@ -278,7 +278,7 @@ namespace AlgoDallariaIs25
 
             if (PostRegionOperations[0].Enabled)
             {
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.POWER, PostRegionOperations[0], null));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PostRegionOperations[0], null));
             }
 
             return operationQueue;

@@ -1,8 +1,8 @@
 using System;
 using AlgoApi;
 using System.ComponentModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System.Collections.ObjectModel;
 using ViperExceptions;
 using AlgoFoundation;
@@ -12,7 +12,7 @@ namespace AlgoDallariaIs25
     [Serializable]
     public class AlgoIs25AspRegister : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private IAlgoFpgaV04 _api;
         private AlgoIs25AlgorithmSettings _parms;
 
@@ -68,7 +68,7 @@ namespace AlgoDallariaIs25
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.PROGRAM: //PA_Write
+                case JobOperation.Program: //PA_Write
 
                     SQspiCommandParameters writeRegisterParameters =
                         new SQspiCommandParameters("Write Advanced Sector Protection Register", (uint)_writeAspRegCommand,
@@ -100,12 +100,12 @@ namespace AlgoDallariaIs25
                     break;
                 //--------------------------
 
-                case JobOperation.LOAD: //PA_Verify
+                case JobOperation.Verify: //PA_Verify
                     VerifyAspRegister();
                     break;
                 //------------------
 
-                case JobOperation.READ: //PA_Read
+                case JobOperation.None: //PA_Read
                     SQspiCommandParameters readthenPrintRegisterParameters =
                      new SQspiCommandParameters("Read Advanced Sector Protection Register", (uint)_readAspRegCommand, 1, 1, 1);
 

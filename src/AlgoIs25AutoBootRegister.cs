@@ -1,7 +1,7 @@
 using System;
 using AlgoApi;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System.Collections.ObjectModel;
 using ViperExceptions;
 using AlgoFoundation;
@@ -11,7 +11,7 @@ namespace AlgoDallariaIs25
     [Serializable]
     public class AlgoIs25AutoBootRegister : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private IAlgoFpgaV04 _api;
         private AlgoIs25AlgorithmSettings _parms;
 
@@ -61,7 +61,7 @@ namespace AlgoDallariaIs25
             // Determining which function to run (Modifying/verifying/reading)
             switch (_parms.JobOperation)
             {
-                case JobOperation.PROGRAM: // PA_Write
+                case JobOperation.Program: // PA_Write
                     // Modifiying IS25 AutoBoot Register 
 
                     // Configuring write parameters for OP Writing to AutoBoot Register 
@@ -90,12 +90,12 @@ namespace AlgoDallariaIs25
                     break;
                 //--------------------------
 
-                case JobOperation.LOAD: // Verify
+                case JobOperation.Verify: // Verify
                     VerifyStatusRegister();
 
                     break;
                 //-------------------------------
-                case JobOperation.READ: // Read
+                case JobOperation.None: // Read
 
                     SQspiCommandParameters readthenPrintRegisterParameters =
                         new SQspiCommandParameters("Read AutoBoot Register", (uint)_readRegisterCommand, 1, 1, 1);

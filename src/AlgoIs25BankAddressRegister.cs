@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 using AlgoApi;
@@ -21,7 +21,7 @@ namespace AlgoDallariaIs25
         /// requires BankRegister to keep them.
         /// </summary>
         private byte _defaultValue;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         
         private IAlgoFpgaV04 _api;                       // stores API reference
 
@@ -59,7 +59,7 @@ namespace AlgoDallariaIs25
             // operation does nothing here.
             switch(_parms.JobOperation)
             {
-                case JobOperation.ProgramOperation:
+                case JobOperation.Program:
                 {
                     parms = new SQspiCommandParameters(
                         "Write Bank Address Register", _writeRegisterCommand, 1, 1, 1,                            // Opcode(8-bit) and 1-x-1 lines
@@ -95,7 +95,7 @@ namespace AlgoDallariaIs25
                 }
                 break;
 
-                case JobOperation.VerifyOperation:
+                case JobOperation.Verify:
                 {
                     parms = new SQspiCommandParameters("Read Bank Address Register", _readRegisterCommand, 1, 1, 1, 0, 0, 0); // Command spec parms ...
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 using AlgoApi;
@@ -15,7 +15,7 @@ namespace AlgoDallariaIs25
     [Serializable]
     public class AlgoIs25CheckInfoRowProtection : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private IAlgoFpgaV04 _api;                       // stores API reference
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 using AlgoApi;
@@ -17,7 +17,7 @@ namespace AlgoDallariaIs25
     {
         private byte _writeRegisterCommand = 0x18;
         private byte _readRegisterCommand = 0x16;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private IAlgoFpgaV04 _api;                       // stores API reference
 

@@ -65,7 +65,7 @@ namespace AlgoDallariaIs25
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.ProgramAndVerify:
+                case JobOperation.Program:
                 {
                     // The parameter-block position must be known before any index is turned into
                     // an address, so it is read on every operation.
@@ -76,14 +76,14 @@ namespace AlgoDallariaIs25
                     return;
                 }
 
-                case JobOperation.VerifyOnly:
+                case JobOperation.Verify:
                 {
                     _parameterBlockAtBottom = TopBottomBitAtBottom();
                     VerifyPersistentProtectionBits();
                     return;
                 }
 
-                case JobOperation.ReadDevice:
+                case JobOperation.None:
                 {
                     _parameterBlockAtBottom = TopBottomBitAtBottom();
                     readFromMaster = 1;

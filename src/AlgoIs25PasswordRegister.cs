@@ -63,7 +63,7 @@ namespace AlgoDallariaIs25
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.ProgramAndVerify:
+                case JobOperation.Program:
                 {
                     // Every branch first checks the ASP mode, because in password protection mode
                     // the register cannot be read back and any read or verify would be
@@ -99,7 +99,7 @@ namespace AlgoDallariaIs25
                     break;
                 }
 
-                case JobOperation.VerifyOnly:
+                case JobOperation.Verify:
                 {
                     // Does not work as Password cannot be read after it is locked until the system is turned off and on again,
                     if (!PasswordProtectionModeEnabled())
@@ -111,7 +111,7 @@ namespace AlgoDallariaIs25
                     break;
                 }
 
-                case JobOperation.ReadDevice:
+                case JobOperation.None:
                 {
                     if (!PasswordProtectionModeEnabled())
                     {

@@ -50,7 +50,7 @@ namespace AlgoDallariaIs25
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.ProgramAndVerify:
+                case JobOperation.Program:
                 {
                     FifoParams = new SQspiCommandParameters("Write Read Register", _writeRegisterCommand, 1, 1, 1, 0x0, 0, 0, 0x5, 0x6, 0xfffffffe, 0x0, 0xffffffff);
                     var ret = _api.WriteCmdFifoData(FifoParams, 0x0, new byte[] { ReadReg });
@@ -74,7 +74,7 @@ namespace AlgoDallariaIs25
                 }
                 break;
                 
-                case JobOperation.VerifyOnly:
+                case JobOperation.Verify:
                 {
                     FifoParams = new SQspiCommandParameters("Read Read Register", _readRegisterCommand, 1, 1, 1, 0x0, 0, 0);
                     var ret = _api.ReadDataFifo(FifoParams, 0x0, 1, 0x1, out var data);
@@ -89,7 +89,7 @@ namespace AlgoDallariaIs25
                 }
                 break;
 
-                case JobOperation.ReadDevice:
+                case JobOperation.None:
                 {
                     FifoParams = new SQspiCommandParameters("Read Read Register", _readRegisterCommand, 1, 1, 1, 0x0, 0, 0);
                     var ret = _api.ReadDataFifo(FifoParams, 0x0, 1, 0x1, out var data);

@@ -79,7 +79,7 @@ namespace AlgoDallariaIs25
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.WRITE:
+                case JobOperation.Program:
                     {
                         SQspiCommandParameters cmdCfgReg = new SQspiCommandParameters
                             ("Write Status Register",
@@ -98,10 +98,10 @@ namespace AlgoDallariaIs25
                         VerifyStatusRegister();
                         break;
                     }
-                case JobOperation.VERIFY:
+                case JobOperation.Verify:
                     VerifyStatusRegister();
                     break;
-                case JobOperation.READ:
+                case JobOperation.None:
                     {
                         SQspiCommandParameters cmdCfgReg = new SQspiCommandParameters
                             ("Read Status Register",

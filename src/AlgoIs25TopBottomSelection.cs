@@ -109,7 +109,7 @@ namespace AlgoDallariaIs25
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.WRITE:
+                case JobOperation.Program:
                     {
                         // Selecting the default value skips the write entirely. Verify then still
                         // requires the device to report the default value.
@@ -133,10 +133,10 @@ namespace AlgoDallariaIs25
                         VerifyTopBottomSelection();
                         break;
                     }
-                case JobOperation.VERIFY:
+                case JobOperation.Verify:
                     VerifyTopBottomSelection();
                     break;
-                case JobOperation.READ:
+                case JobOperation.None:
                     {
                         // Re-reads the register rather than reusing the earlier read. The response
                         // is not checked, and only the second byte is logged.

@@ -4,8 +4,6 @@ using System.Linq;
 using AlgoApi;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
-using AlgoIs25AlgorithmModel;
-using AlgoIs25Operations;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
@@ -165,7 +163,7 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
             // Pre/Post Region Operations
             this.PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
             this.PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
-            this.PreRegionOperations.Add(new IdCheckOperation(this.FpgaApiV04, Parameters));
+            this.PreRegionOperations.Add(new AlgoIs25IdCheckOperation(this.FpgaApiV04, Parameters));
             this.PreRegionOperations.Add(new AlgoIs25ReadUniqueId(FpgaApiV04, Parameters));
             this.PreRegionOperations.Add(new AlgoIs25CheckInfoRowProtection(FpgaApiV04, Parameters));
             // Bit 0x40 (QE) is forced on in the value used for clearing, so the clear keeps Quad
@@ -253,21 +251,21 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
             if (type == ExecutionFlowType.JobProcess)
             {
                 // Job Operation (Default - 0x20/Blank Check - 0x30)
-                Parameters.JobOperation = (jobProcess == 0 ? JobOperation.OperationDefault : JobOperation.OperationBlankCheck);
+                Parameters.JobOperation = (jobProcess == 0 ? JobOperation.Program : JobOperation.Verify);
 
                 // Load the pre-region & low-level operations
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[0])); // ID Check
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[0])); // ID Check
                 // The unique ID is read for both default and blank-check jobs, so
                 // CollectDeviceInfo always has a value to report after a job run.
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[1])); // Read UID (unconditionally)
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[1])); // Read UID (unconditionally)
 
                 // If this is the Default operation, then go ahead and read/check protection
-                if (Parameters.JobOperation == JobOperation.OperationDefault)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // The protection check and the status register clear run only for the default
                     // operation. A blank-check-only job never touches the registers.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[2])); // Check Info Row Protection Only (don't program yet)
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[3])); // Clear Status Register (to make sure we are able to update Function Register)
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[2])); // Check Info Row Protection Only (don't program yet)
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[3])); // Clear Status Register (to make sure we are able to update Function Register)
                 }
 
                 // Execute the Flash Image for programming operations only
@@ -275,7 +273,7 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
                 {
                     // The flash image step is queued before the erase step, so the order in the
                     // queue is not the order the words "erase then program" suggest.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteFlashImage, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // Execute the erase operation only if the operation requires it
@@ -287,7 +285,7 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
                 // Execute the blank-check
                 if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 2)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteBlankCheck, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.CrcCheck, null, enabledRegions));
                 }
 
                 // Validate all the regions
@@ -297,14 +295,14 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
                     // still goes on to the post-region steps.
                     switch (Parameters.JobOperation)
                     {
-                        case (JobOperation.OperationDefault):
+                        case (JobOperation.Program):
                             // For Default, we need to only validate the Flash
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.ValidateFlashImageCrc, null, enabledRegions));
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.ValidateFlashImage, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case (JobOperation.OperationBlankCheck):
+                        case (JobOperation.Verify):
                             // For Blank Check, we only want to validate the erased flag which is inside the "Validate Flash" step
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.ValidateFlashImage, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
@@ -315,7 +313,7 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
                 Parameters.JobOperation = default(JobOperation);
 
                 // Load the pre-region operation
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[0])); // ID Check
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[0])); // ID Check
 
                 // Execute regions (no erase)
                 if (enabledRegions != null && enabledRegions.Length > 0)
@@ -339,7 +337,7 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
                 // enabled steps are queued.
                 if (postRegionOperation.Enabled || (type == ExecutionFlowType.ProcessRegions))
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, postRegionOperation));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, postRegionOperation));
                 }
             }
 

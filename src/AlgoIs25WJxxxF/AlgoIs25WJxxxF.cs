@@ -2,13 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 
 using AlgoApi;
-using ConversionUtil;
 using AlgoFoundation;
-using AlgorithmUtil;
-using AlgoImplement;
 
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.DriverPersist;
 using DataIO.Viper.DriverBase;
 using DataIO.Logger;
 
@@ -252,7 +248,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
 
             switch(_parms.JobOperation)
             {
-                case JobOperation.ProgramAndVerifyCmd:
+                case JobOperation.Program:
                     Logger.Info("   DUT{0} - Programming and Verify - Device Register ", _parms.DutId);
                     cParms = new SQspiCommandParameters(
                         "Write Status Register 3", DALLARIA_IS25_Commands.Wr_Status_Reg3, 1, 1, 1, SpiDeviceOperation.Read_After_Write,
@@ -306,12 +302,12 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
                     break;
 
 
-                case JobOperation.VerifyCmd:
+                case JobOperation.Verify:
                     VerifyStatusRegister();
                     break;
 
 
-                case JobOperation.ReadCmd:
+                case JobOperation.None:
                     cParms = new SQspiCommandParameters(
                      "Read Status Register 1", DALLARIA_IS25_Commands.Rd_Status_Reg1, 1, 1, 1, SpiDeviceOperation.Read_After_Write);
 

@@ -7,7 +7,6 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
     using System.Collections.ObjectModel;
     using DataIO.Viper.DriverInterface.Driver;
     using ViperExceptions;
-    using DataIO.Viper.DriverInterface.DmsExceptions;
     using AlgoDallariaIs25.AlgoIs25xXxxx;
 
     [Serializable]

@@ -7,7 +7,6 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
     using AlgoFoundation;
     using DataIO.Logger;
     using ViperExceptions;
-    using DataIO.Viper.DriverInterface.DmsExceptions;
     using DataIO.Viper.DriverInterface.Driver;
     using System.Collections.ObjectModel;
     using System.Collections.Generic;
@@ -224,32 +223,32 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             // verify-only flow.
             int jobProcess = Convert.ToInt32(JobProcessEnum);
 
-            if (type == ExecutionFlowType.Job)
+            if (type == ExecutionFlowType.JobProcess)
             {
                 if (jobProcess == 0)
                 {
-                    Parameters.JobOperation = JobOperation.ExecFlowProgram;
+                    Parameters.JobOperation = JobOperation.Program;
                 }
                 else
                 {
-                    Parameters.JobOperation = JobOperation.ExecFlowVerify;
+                    Parameters.JobOperation = JobOperation.Verify;
                 }
 
                 // Add the operations that are always done when job completes
-                operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation,
+                operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                     PreRegionOperations[(int)AlgoIs25OperationIndices.IdCheck]));
-                operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation,
+                operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                     PreRegionOperations[(int)AlgoIs25OperationIndices.ReadUniqueId]));
-                operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation,
+                operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                     PreRegionOperations[(int)AlgoIs25OperationIndices.ReadStatusRegisters]));
 
                 // The lock check and the register clear write to the device or guard writes to it,
                 // so they are queued only when programming.
-                if (Parameters.JobOperation == JobOperation.ExecFlowProgram)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation,
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                         PreRegionOperations[(int)AlgoIs25OperationIndices.CheckLockedInfoRegions]));
-                    operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation,
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                         PreRegionOperations[(int)AlgoIs25OperationIndices.StatusRegisterLv]));
                 };
 
@@ -258,52 +257,52 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
                 // than through the enum.
                 if (jobBceProcess == 4) // Blank Check
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.AlgoBlankCheckOperation, null, enabledRegions));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
                 // Erase is queued before the memory verify and the region writes, so programming
                 // always starts from an erased device.
-                if (jobBceProcess == (int)JobProgOperations.ErasePageProgramAndVerify ||
-                    jobBceProcess == (int)JobProgOperations.PageProgramAndVerify ||
-                    jobBceProcess == (int)JobProgOperations.FastPageProgramAndVerify)
+                if (jobBceProcess == (int)JobBceProcessOption.BlankCheckEraseProgramVerifyProtect ||
+                    jobBceProcess == (int)JobBceProcessOption.EraseCrcCheckProgramVerifyProtect ||
+                    jobBceProcess == (int)JobBceProcessOption.EraseProgramVerifyProtect)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.AlgoEraseOperation,
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Erase,
                         EraseOperation));
                 }
-                if (jobBceProcess == (int)JobProgOperations.ErasePageProgramAndVerify ||
-                    jobBceProcess == (int)JobProgOperations.PageProgramAndVerify ||
-                    jobBceProcess == (int)JobProgOperations.VerifyData)
+                if (jobBceProcess == (int)JobBceProcessOption.BlankCheckEraseProgramVerifyProtect ||
+                    jobBceProcess == (int)JobBceProcessOption.EraseCrcCheckProgramVerifyProtect ||
+                    jobBceProcess == (int)JobBceProcessOption.CrcCheckProgramVerifyProtect)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.AlgoVerifyMemOperation, null, enabledRegions));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.CrcCheck, null, enabledRegions));
                 }
 
                 // With no region enabled, a job still runs the ID and register steps and simply
                 // skips the writes. A standalone read with no region enabled throws instead.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    if (Parameters.JobOperation == JobOperation.ExecFlowProgram)
+                    if (Parameters.JobOperation == JobOperation.Program)
                     {
-                        operations.Enqueue(new DriverOperation(DriverOperationType.AlgoWriteOperation, null, enabledRegions));
-                        operations.Enqueue(new DriverOperation(DriverOperationType.AlgoVerifyOperation, null, enabledRegions));
+                        operations.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                        operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                     }
-                    else if (Parameters.JobOperation == JobOperation.ExecFlowVerify)
+                    else if (Parameters.JobOperation == JobOperation.Verify)
                     {
-                        operations.Enqueue(new DriverOperation(DriverOperationType.AlgoVerifyOperation, null, enabledRegions));
+                        operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                     }
                 }
             }
-            else if (type == ExecutionFlowType.StandaloneEnable)
+            else if (type == ExecutionFlowType.ProcessRegions)
             {
-                Parameters.JobOperation = JobOperation.ExecFlowRead;
+                Parameters.JobOperation = JobOperation.None;
 
                 // Add the operations that are always done when job completes
-                operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation,
+                operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                     PreRegionOperations[(int)AlgoIs25OperationIndices.IdCheck]));
-                operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation,
+                operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                     PreRegionOperations[(int)AlgoIs25OperationIndices.ReadStatusRegisters]));
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.ReadUncheckedData, null, enabledRegions));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.RegionProcessing, null, enabledRegions));
                 }
                 else
                 {
@@ -316,9 +315,9 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             // the status registers are always captured.
             foreach (var postOp in PostRegionOperations)
             {
-                if (postOp.Enabled || type == ExecutionFlowType.StandaloneEnable)
+                if (postOp.Enabled || type == ExecutionFlowType.ProcessRegions)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.AlgoIoOperation, postOp));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, postOp));
                 }
             }
 

@@ -5,7 +5,6 @@ using AlgoApi;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
-using DataIO.LumenX.Utilities;
 using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using ViperExceptions;
@@ -420,14 +419,14 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     }
                 }
             }
-            else if (type == ExecutionFlowType.ControlFlow)
+            else if (type == ExecutionFlowType.ProcessRegions)
             {
                 Parameters.JobOperation = JobOperation.None;
                 operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[0]));
 
                 if (enabledRegions is { Length: > 0 })
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.Initialize, null, enabledRegions));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.RegionProcessing, null, enabledRegions));
                 }
                 else
                 {
@@ -438,7 +437,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
 
             foreach (var postRegionOperation in PostRegionOperations)
             {
-                if (postRegionOperation.Enabled || type == ExecutionFlowType.ControlFlow)
+                if (postRegionOperation.Enabled || type == ExecutionFlowType.ProcessRegions)
                     operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, postRegionOperation));
             }
 

@@ -121,7 +121,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
         /// <summary>
         ///     Logging class.
         /// </summary>
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         #endregion
     }

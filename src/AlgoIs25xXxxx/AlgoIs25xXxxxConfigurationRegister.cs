@@ -165,7 +165,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
 
                     break;
 
-                case JobOperation.Blankcheck:
+                case JobOperation.None:
 
                     // Blankcheck only logs what it reads. Nothing is compared against the
                     // configured values, so any content passes as long as the read succeeds.

@@ -3,7 +3,6 @@ using AlgoApi;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.Driver.Module;
 using Newtonsoft.Json;
 using ViperExceptions;
 

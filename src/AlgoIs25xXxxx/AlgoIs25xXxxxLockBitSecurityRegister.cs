@@ -92,11 +92,11 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             // The default operation only summarises, and any other operation does nothing.
             switch ((JobOperation)_parms.JobOperation)
             {
-                case JobOperation.Masking:
+                case JobOperation.Program:
                     ProgramLockBits();
                     VerifyPersistentProtectionBits();
                     return;
-                case JobOperation.Reading:
+                case JobOperation.Verify:
                     VerifyPersistentProtectionBits();
                     return;
                 case default(JobOperation):
@@ -122,7 +122,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             for (int i = 0; i < Regions.Length; i++)
             {
                 long address = GetAddressFromRegionIndex(i);
-                SQspiCommandParameters readLockBitCommand = new SQspiCommandParameters("Read Lock Bits", _readCommand, 1, 1, 1, 4, dummyCycles: 0, dummyLength: 0);
+                SQspiCommandParameters readLockBitCommand = new SQspiCommandParameters("Read Lock Bits", _readCommand, 1, 1, 1, 4, preBuffer: 0, postBuffer: 0);
                 spiApiResponse response = _api.ReadDataFifo(readLockBitCommand, (uint)address, 1, 1, out byte[] actualLockBits);
                 if (response.Fail)
                     throw new ViperException(ErrorCodes.DutReadFailed, "Failed to Read Lock Bits - " + response.ResponseString);
@@ -149,7 +149,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
         private void ReadSectorProtection(int readFromMasterFlag)
         {
             // RDMRG #1: Read Lock bits from sector 0 that is needed to check against next sector lock bits.
-            SQspiCommandParameters readLockBitCommand = new SQspiCommandParameters("Read Lock Bits", _readCommand, 1, 1, 1, 4, dummyCycles: 0, dummyLength: 0);
+            SQspiCommandParameters readLockBitCommand = new SQspiCommandParameters("Read Lock Bits", _readCommand, 1, 1, 1, 4, preBuffer: 0, postBuffer: 0);
             spiApiResponse response = _api.ReadDataFifo(readLockBitCommand, (uint)GetAddressFromRegionIndex(0), 1, 1, out byte[] actualLockBits);
             if (response.Fail)
                 throw new ViperException(ErrorCodes.DutReadFailed, "Failed to Read Lock Bits - " + response.ResponseString);
@@ -239,7 +239,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     uint address = (uint)GetAddressFromRegionIndex(i);
                     // The empty payload sends only the command and the address. The polling fields
                     // tell the FPGA how to wait for completion and what result to expect.
-                    SQspiCommandParameters sigmaProgramWriteOptions = new SQspiCommandParameters("Set Lock Bit", _writeCommand, 1, 1, 1, 4, dummyCycles: 0, dummyLength: 0, beforeCmd: 0x05, waitTimeout: 6, expectedResult: 0xFC, nextCmd: 0x00, nextCmdExpectedResult: 0xFF);
+                    SQspiCommandParameters sigmaProgramWriteOptions = new SQspiCommandParameters("Set Lock Bit", _writeCommand, 1, 1, 1, 4, preBuffer: 0, postBuffer: 0, cmdParmChkStart: 0x05, cmdParmChkMask: 6, cmdParmChkValue: 0xFC, cmdParmChkCompare: 0x00, cmdParmChkTimout: 0xFF);
                     spiApiResponse response = _api.WriteCmdFifoData(sigmaProgramWriteOptions, address, new byte[] { }, true, true);
                     if (response.Fail)
                         throw new ViperException(ErrorCodes.WriteFail, $" Failed to write Lock Bit At Address {address:X2}- Status:0x{response.ResponseValue:X8} - {response.ResponseString}");

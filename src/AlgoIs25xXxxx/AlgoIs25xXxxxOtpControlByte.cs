@@ -76,7 +76,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     VerifyByte();
                     break;
 
-                case JobOperation.ReadOnly:
+                case JobOperation.None:
                     SQspiCommandParameters readParameters = new("Read OTP Array Control Byte", 0x4B, 0x01, 0x01, 0x01, 0x04, 0x00, 0x08);
 
                     apiResp = _api.ReadDataFifo(readParameters, 0x40, 01, 0x01, out byte[] buffer);

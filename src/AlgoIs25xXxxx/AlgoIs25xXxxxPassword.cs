@@ -113,7 +113,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                         _parms.PasswordProtected = "Password is Protected";
                     break;
 
-                case JobOperation.ReadOnly:
+                case JobOperation.None:
                     if (PasswordProtectionModeEnabled() == false)
                     {
                         byte[] password = ReadPasswordRegister();

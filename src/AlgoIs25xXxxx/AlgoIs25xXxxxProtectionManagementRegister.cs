@@ -111,7 +111,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     _parms.ProtManRegisterAfterProgramming = verifyBuffer[0];
                     break;
 
-                case JobOperation.ReadOnly:
+                case JobOperation.None:
                     readParameters = new("Read Protection Management Register", 0x2B, 0x01, 0x00, 0x01, 0x00, 0x00, 0x00);
 
                     apiResp = _api.ReadDataFifo(readParameters, 0x00, 0x01, 0x01, out byte[] readOnlyBuffer);

@@ -97,7 +97,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     VerifyAspRegister();
                     break;
 
-                case JobOperation.ReadOnly:
+                case JobOperation.None:
 					
 					readParameters = new("Read Sector Protection Security Register", _readCommand, 0x01, 0x00, 0x01, 0x00, 0x00, 0x00);
 

@@ -5,7 +5,6 @@ using AlgoDioBase;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
-using Utilities;
 using AlgoFoundation;
 
 namespace AlgoDallariaIs25.AlgoIs25xXxxx
@@ -60,7 +59,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             {
                 // In the program flow, the write is checked against its own response first, and
                 // then the value is read back.
-                case JobOperation.ExecFlowProgram:
+                case JobOperation.Program:
                     SQspiCommandParameters writeStatusRegister = new SQspiCommandParameters("Write Status Register", 0x01, 1, 0, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
                     spiApiResponse statusWrite = _api.WriteCmdFifoData(writeStatusRegister, 0, new[] { StatusReg }, true, true);
                     if (statusWrite.Fail) { throw new ViperException(ErrorCodes.UnSupportedOperation, $" Failed to write Status Register - Status:0x{statusWrite.ResponseValue:X8} - {statusWrite.ResponseString}"); }
@@ -68,10 +67,10 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     VerifyStatusRegister();
 
                     break;
-                case JobOperation.ExecFlowVerify:
+                case JobOperation.Verify:
                     VerifyStatusRegister();
                     break;
-                case JobOperation.ExecFlowRead:
+                case JobOperation.None:
                     SQspiCommandParameters readStatusRegister = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1);
                     byte[] buffer;
 

@@ -35,7 +35,7 @@ namespace AlgoApi
         private long _transferAddress;
         private long _transferLength;
         private bool _transferIsWrite;
-        private readonly List<byte> _streamed = new();
+        private readonly MemoryStream _streamed = new();
         private spiApiResponse _pending = spiApiResponse.Ok();
 
         public AlgoFpgaApiv04(SimulatedPart part)
@@ -85,7 +85,7 @@ namespace AlgoApi
             BeginTransfer(cmd, s => s.ReadOpcodes, address * pageSize, numberOfSlices * sliceSize, false);
 
         /// <summary>The host streams the slice data of an open write or verify transfer to the FPGA.</summary>
-        public void StreamData(byte[] data) => _streamed.AddRange(data);
+        public void StreamData(byte[] data) => _streamed.Write(data);
 
         public spiApiResponse EndVerifyData(int timeoutMs = 9000)
         {
@@ -95,17 +95,17 @@ namespace AlgoApi
 
             var space = _transferSpace;
             _transferSpace = null;
-            long length = Math.Min(_transferLength, _streamed.Count);
-            for (long i = 0; i < length; i++)
+            byte[] data = _streamed.ToArray();
+            _streamed.SetLength(0);
+            if (data.Length > _transferLength) Array.Resize(ref data, (int)_transferLength);
+            if (_transferIsWrite)
             {
-                long address = _transferAddress + i;
-                if (_transferIsWrite)
-                    space.Set(address, _streamed[(int)i]);
-                else if (space.Get(address) != _streamed[(int)i])
-                    return spiApiResponse.Failed(
-                        $"Verify failed at address 0x{address:X}: expected 0x{_streamed[(int)i]:X2}, read 0x{space.Get(address):X2}", (uint)address);
+                for (int i = 0; i < data.Length; i++) space.Set(_transferAddress + i, data[i]);
+                return result;
             }
-            return result;
+            long address = space.Compare(_transferAddress, data);
+            return address < 0 ? result : spiApiResponse.Failed(
+                $"Verify failed at address 0x{address:X}: expected 0x{data[address - _transferAddress]:X2}, read 0x{space.Get(address):X2}", (uint)address);
         }
 
         public spiApiResponse ReadData(SQspiCommandParameters cmd, uint address, uint numberOfSlices, uint sliceSize, uint pageSize, byte[] data, uint timeoutMs)
@@ -145,7 +145,7 @@ namespace AlgoApi
             _transferAddress = address;
             _transferLength = length;
             _transferIsWrite = write;
-            _streamed.Clear();
+            _streamed.SetLength(0);
             return spiApiResponse.Ok();
         }
 

@@ -49,7 +49,24 @@ namespace AlgoApi
 
         public void Read(long address, byte[] data, long length)
         {
-            for (long i = 0; i < length; i++) data[i] = Get(address + i);
+            for (long done = 0; done < length;)
+            {
+                long at = address + done;
+                int count = (int)Math.Min(length - done, PageBytes - at % PageBytes);
+                var target = data.AsSpan((int)done, count);
+                if (_pages.TryGetValue(at / PageBytes, out var page)) page.AsSpan((int)(at % PageBytes), count).CopyTo(target);
+                else target.Fill(0xFF);
+                done += count;
+            }
+        }
+
+        /// <summary>The address of the first byte that differs from expected, or -1.</summary>
+        public long Compare(long address, byte[] expected)
+        {
+            var actual = new byte[expected.Length];
+            Read(address, actual, expected.Length);
+            int index = actual.AsSpan().CommonPrefixLength(expected);
+            return index == expected.Length ? -1 : address + index;
         }
 
         public void Erase(long address, long length)

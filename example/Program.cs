@@ -1,0 +1,53 @@
+// Does the host's part: runs program, verify and read jobs of one algorithm on a simulated part.
+using AlgoApi;
+using DeviceProgrammerHost;
+
+if (args.Length < 2)
+{
+    Console.WriteLine("usage: <AlgorithmClass> <program|verify|read>[,...] [--bce N] [--image REGION=FILE]... [--regions 0,1]");
+    Console.WriteLine("       [--part PART] [--out FOLDER] [Name=Value | Class.Name=Value]...");
+    Console.WriteLine("parts: " + string.Join(", ", SimulatedPart.PartNames));
+    return 2;
+}
+
+int bce = 0;
+string part = null, folder = "read-data";
+int[] regions = null;
+var images = new SortedDictionary<int, byte[]>();
+var settings = new List<string>();
+for (int i = 2; i < args.Length; i++)
+{
+    switch (args[i])
+    {
+        case "--bce": bce = int.Parse(args[++i]); break;
+        case "--part": part = args[++i]; break;
+        case "--out": folder = args[++i]; break;
+        case "--regions": regions = args[++i].Split(',').Select(int.Parse).ToArray(); break;
+        case "--image":
+            var image = args[++i].Split('=', 2);
+            images[int.Parse(image[0])] = File.ReadAllBytes(image[1]);
+            break;
+        default: settings.Add(args[i]); break;
+    }
+}
+
+var runner = new JobRunner(args[0], part == null ? null : SimulatedPart.Create(part));
+Console.WriteLine($"{runner.Algorithm.Name}: {runner.Part.Name} in the socket");
+settings.ForEach(runner.ApplySetting);
+
+foreach (string job in args[1].Split(','))
+{
+    Console.WriteLine($"== {job}");
+    var result = job switch
+    {
+        "program" => runner.Program(images, bce),
+        "verify" => runner.Verify(images),
+        "read" => runner.Read(regions ?? (images.Count > 0 ? images.Keys.ToArray() : new[] { 0 }), folder, images),
+        _ => throw new ArgumentException($"Unknown job {job}")
+    };
+    result.ValidationErrors.ForEach(e => Console.WriteLine($"Validation error: {e}"));
+    result.Steps.ForEach(s => Console.WriteLine($"  {s}"));
+    if (result.Report != null) Console.WriteLine($"Report: {result.Report}");
+    if (!result.Succeeded) return 1;
+}
+return 0;

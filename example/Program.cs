@@ -4,7 +4,7 @@ using DeviceProgrammerHost;
 
 if (args.Length < 2)
 {
-    Console.WriteLine("usage: <AlgorithmClass> <program|verify|read>[,...] [--bce N] [--image REGION=FILE]... [--regions 0,1]");
+    Console.WriteLine("usage: <AlgorithmClass> <program|verify|read>[,...] [--bce N] [--image [JOB:]REGION=FILE]... [--regions 0,1]");
     Console.WriteLine("       [--part PART] [--out FOLDER] [Name=Value | Class.Name=Value]...");
     Console.WriteLine("parts: " + string.Join(", ", SimulatedPart.PartNames));
     return 2;
@@ -13,7 +13,7 @@ if (args.Length < 2)
 int bce = 0;
 string part = null, folder = "read-data";
 int[] regions = null;
-var images = new SortedDictionary<int, byte[]>();
+var images = new Dictionary<string, SortedDictionary<int, byte[]>> { [""] = new() };
 var settings = new List<string>();
 for (int i = 2; i < args.Length; i++)
 {
@@ -25,7 +25,10 @@ for (int i = 2; i < args.Length; i++)
         case "--regions": regions = args[++i].Split(',').Select(int.Parse).ToArray(); break;
         case "--image":
             var image = args[++i].Split('=', 2);
-            images[int.Parse(image[0])] = File.ReadAllBytes(image[1]);
+            var forJob = image[0].Split(':');
+            string jobName = forJob.Length == 2 ? forJob[0] : "";
+            if (!images.ContainsKey(jobName)) images[jobName] = new(images[""]);
+            images[jobName][int.Parse(forJob[^1])] = File.ReadAllBytes(image[1]);
             break;
         default: settings.Add(args[i]); break;
     }
@@ -38,11 +41,12 @@ settings.ForEach(runner.ApplySetting);
 foreach (string job in args[1].Split(','))
 {
     Console.WriteLine($"== {job}");
+    var jobImages = images.GetValueOrDefault(job, images[""]);
     var result = job switch
     {
-        "program" => runner.Program(images, bce),
-        "verify" => runner.Verify(images),
-        "read" => runner.Read(regions ?? (images.Count > 0 ? images.Keys.ToArray() : new[] { 0 }), folder, images),
+        "program" => runner.Program(jobImages, bce),
+        "verify" => runner.Verify(jobImages),
+        "read" => runner.Read(regions ?? (jobImages.Count > 0 ? jobImages.Keys.ToArray() : new[] { 0 }), folder, jobImages),
         _ => throw new ArgumentException($"Unknown job {job}")
     };
     result.ValidationErrors.ForEach(e => Console.WriteLine($"Validation error: {e}"));

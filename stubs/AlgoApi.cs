@@ -105,7 +105,7 @@ namespace AlgoApi
             }
             long address = space.Compare(_transferAddress, data);
             return address < 0 ? result : spiApiResponse.Failed(
-                $"Verify failed at address 0x{address:X}: expected 0x{data[address - _transferAddress]:X2}, read 0x{space.Get(address):X2}", (uint)address);
+                $"mismatch at address 0x{address:X}: expected 0x{data[address - _transferAddress]:X2}, read 0x{space.Get(address):X2}", (uint)address);
         }
 
         public spiApiResponse ReadData(SQspiCommandParameters cmd, uint address, uint numberOfSlices, uint sliceSize, uint pageSize, byte[] data, uint timeoutMs)

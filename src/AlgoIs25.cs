@@ -140,6 +140,8 @@ namespace AlgoDallariaIs25
                 EraseTimeoutMs = EraseTimeoutMs,
                 ChipId = ChipId,
                 BlankState = BlankState,
+                AutoBootRegisterMask = AutoBootRegisterMask,
+                BankAddressRegisterMask = BankAddressRegisterMask,
                 StatusRegisterMask = 0x000000FC // Hex value = 11111100 // - See[1])
             };
             System.Collections.Generic.IDictionary<string, string> fileSizeLeds =

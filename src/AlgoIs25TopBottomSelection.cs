@@ -97,7 +97,7 @@ namespace AlgoDallariaIs25
             byte[] readData;
             // Two bytes are read. Index 1 is the byte the selection is compared against in verify.
             _api.ReadDataFifo(command, 0, 1, 2, out readData);
-            _parms.AspRegBeforeProgramming = readData;
+            _parms.AspRegBeforeProgramming = (byte[])readData.Clone();
             Array.Reverse(_parms.AspRegBeforeProgramming);
 
             // Only the value 0xFB sets the password flag. Nothing here clears a flag that was

@@ -134,8 +134,8 @@ namespace AlgoApi
                         Register("AutoBoot", 0x14, 0x15, 0x00, 0x00, 0x00, 0x00),
                         Register("BankAddress", 0x16, 0x18, 0x00),
                         new FlashSpace("PPB", 0x800000, new uint[] { 0xE2 }, new uint[] { 0xE3 }, new uint[] { 0xE4 }),
-                        Register("PPBLock", 0xA7, 0xA6, 0x01),
-                        Register("ExtendedRead", 0x81, 0x85, 0x70),
+                        new FlashSpace("PPBLock", 1, new uint[] { 0xA7 }, null, null, new byte[] { 0x01 }),
+                        Register("ExtendedRead", 0x81, 0x85, 0xE0),
                         Register("ReadRegister", 0x61, 0x65, 0x00),
                         wpPassword,
                     }, 0x06, 0x04, 0xE9, 0x66, 0x99);
@@ -189,7 +189,7 @@ namespace AlgoApi
                         sectorProtection,
                         lxPassword,
                         new FlashSpace("LockBits", 0x8000000, new uint[] { 0xE2 }, new uint[] { 0xE3 }, new uint[] { 0xE4 }),
-                        Register("GlobalFreeze", 0xA7, 0xA6, 0x01),
+                        new FlashSpace("GlobalFreeze", 1, new uint[] { 0xA7 }, null, null, new byte[] { 0x01 }),
                     }, 0x06, 0x04, 0xB7, 0x29, 0x66, 0x99);
 
                 default:

@@ -187,14 +187,14 @@ namespace AlgoDioBase.StdOperations
         }
     }
 
-    /// <summary>Powers the part in the socket; the simulated part is always powered.</summary>
+    /// <summary>Powers the part in the socket up or down; the simulated part is always powered.</summary>
     public class PowerUpOperation : IRun
     {
         public PowerUpOperation(IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters)
         {
         }
 
-        public string Name => "Power Up";
+        public virtual string Name => "Power Up";
         public bool Enabled { get; set; } = true;
 
         public void Run()
@@ -204,19 +204,12 @@ namespace AlgoDioBase.StdOperations
         public bool Validate(Collection<DriverValidationError> errors) => false;
     }
 
-    public class PowerDownOperation : IRun
+    public class PowerDownOperation : PowerUpOperation
     {
-        public PowerDownOperation(IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters)
+        public PowerDownOperation(IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters) : base(api, parameters)
         {
         }
 
-        public string Name => "Power Down";
-        public bool Enabled { get; set; } = true;
-
-        public void Run()
-        {
-        }
-
-        public bool Validate(Collection<DriverValidationError> errors) => false;
+        public override string Name => "Power Down";
     }
 }

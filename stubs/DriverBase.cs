@@ -8,13 +8,11 @@ namespace DataIO.Viper.DriverBase.Driver
         public MemoryRegionV4(string name, long sliceCount, long sliceSizeBytes, long sliceOverheadBytes, byte eraseValue,
             long addressableSliceSize, bool permanentDataChanges, uint layer, IDictionary<string, string> regionFeature)
         {
-            Name = name;
             SliceCount = sliceCount;
             SliceSizeBytes = sliceSizeBytes;
             EraseValue = eraseValue;
         }
 
-        public string Name { get; }
         public long SliceCount { get; }
         public long SliceSizeBytes { get; }
         public byte EraseValue { get; }

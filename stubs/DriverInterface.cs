@@ -62,11 +62,9 @@ namespace DataIO.Viper.DriverInterface.Driver
     {
         public DriverValidationError(int error, string errorString)
         {
-            Error = error;
             ErrorString = errorString;
         }
 
-        public int Error { get; }
         public string ErrorString { get; }
     }
 
@@ -99,8 +97,9 @@ namespace DataIO.Viper.DriverInterface.Driver
 
     public class AlgoVersioning
     {
-        public AlgoVersioning(string version) { Version = version; }
-        public string Version { get; }
+        public AlgoVersioning(string version)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Property)]

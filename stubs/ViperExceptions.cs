@@ -7,9 +7,6 @@ namespace ViperExceptions
     {
         public ViperException(ErrorCodes code, string message) : base(message)
         {
-            Code = code;
         }
-
-        public ErrorCodes Code { get; }
     }
 }

@@ -1,10 +1,13 @@
-// Does the host's part: runs program, verify and read jobs of one algorithm on a simulated part.
+// Does the host's part: runs program, verify and read jobs of one algorithm on a simulated part, or, as a caller
+// of the plug-in's register operations does, of one such operation on an initialised AlgoIs25's Parameters.
 using AlgoApi;
+using AlgoDallariaIs25;
+using DataIO.Viper.DriverInterface.Driver;
 using DeviceProgrammerHost;
 
 if (args.Length < 2)
 {
-    Console.WriteLine("usage: <AlgorithmClass> <program|verify|read>[,...] [--bce N] [--image [JOB:]REGION=FILE]... [--regions 0,1]");
+    Console.WriteLine("usage: <AlgorithmClass|OperationClass> <program|verify|read>[,...] [--bce N] [--image [JOB:]REGION=FILE]... [--regions 0,1]");
     Console.WriteLine("       [--part PART] [--out FOLDER] [Name=Value | Class.Name=Value]...");
     Console.WriteLine("parts: " + string.Join(", ", SimulatedPart.PartNames));
     return 2;
@@ -34,15 +37,26 @@ for (int i = 2; i < args.Length; i++)
     }
 }
 
-var runner = new JobRunner(args[0], part == null ? null : SimulatedPart.Create(part));
+var operationClass = typeof(AlgoIs25).Assembly.GetTypes().FirstOrDefault(t => t.Name == args[0] && typeof(IRun).IsAssignableFrom(t));
+var runner = new JobRunner(operationClass == null ? args[0] : nameof(AlgoIs25), part == null ? null : SimulatedPart.Create(part));
 Console.WriteLine($"{runner.Algorithm.Name}: {runner.Part.Name} in the socket");
-settings.ForEach(runner.ApplySetting);
+IRun operation = null;
+var parameters = (runner.Algorithm as AlgoIs25)?.Parameters;
+if (operationClass != null)
+{
+    var constructor = operationClass.GetConstructors()[0];
+    operation = (IRun)constructor.Invoke(new object[] { runner.Fpga, parameters }
+        .Concat(constructor.GetParameters().Skip(2).Select(p => p.DefaultValue)).ToArray());
+}
+settings.ForEach(s => runner.ApplySetting(s, operation == null ? [] : [parameters, operation]));
 
 foreach (string job in args[1].Split(','))
 {
     Console.WriteLine($"== {job}");
     var jobImages = images.GetValueOrDefault(job, images[""]);
-    var result = job switch
+    if (operation != null)
+        parameters.JobOperation = job switch { "program" => JobOperation.Program, "verify" => JobOperation.Verify, "read" => JobOperation.None, _ => throw new ArgumentException($"Unknown job {job}") };
+    var result = operation != null ? runner.Run(operation) : job switch
     {
         "program" => runner.Program(jobImages, bce),
         "verify" => runner.Verify(jobImages),

@@ -40,15 +40,15 @@ namespace DeviceProgrammerHost
         public SimulatedPart Part { get; }
         public AlgoFpgaApiv04 Fpga { get; }
 
-        /// <summary>Applies one user setting: Name=Value on the algorithm and its operations, Class.Name=Value on that class only.</summary>
-        public void ApplySetting(string setting)
+        /// <summary>Applies one user setting: Name=Value on the algorithm, its operations and the further targets, Class.Name=Value on that class only.</summary>
+        public void ApplySetting(string setting, params object[] furtherTargets)
         {
             int eq = setting.IndexOf('=');
             string name = setting[..eq], value = setting[(eq + 1)..], className = null;
             if (name.Contains('.')) (className, name) = (name[..name.LastIndexOf('.')], name[(name.LastIndexOf('.') + 1)..]);
 
             bool applied = false;
-            foreach (object target in new object[] { Algorithm }.Concat(Algorithm.PreRegionOperations).Concat(Algorithm.PostRegionOperations))
+            foreach (object target in new object[] { Algorithm }.Concat(Algorithm.PreRegionOperations).Concat(Algorithm.PostRegionOperations).Concat(furtherTargets))
             {
                 var property = target.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
                 if (property == null || !property.CanWrite || (className != null && target.GetType().Name != className)) continue;
@@ -77,12 +77,7 @@ namespace DeviceProgrammerHost
             Algorithm.MemoryRanges = images.Select(i => new MemoryRange(i.Key, i.Value)).ToList();
 
             var errors = new Collection<DriverValidationError>();
-            if (Algorithm.Validate(ref errors) || errors.Count > 0)
-            {
-                result.ValidationErrors.AddRange(errors.Select(e => e.ErrorString));
-                if (result.ValidationErrors.Count == 0) result.ValidationErrors.Add("Validation failed");
-                return result;
-            }
+            if (Refused(result, Algorithm.Validate(ref errors), errors)) return result;
 
             Algorithm.PowerUp.Run();
             try
@@ -111,6 +106,32 @@ namespace DeviceProgrammerHost
             }
             result.Report = Algorithm.CollectDeviceInfo();
             return result;
+        }
+
+        /// <summary>Validates one operation of the plug-in, then runs it on the part in the socket, as a caller of the operation does.</summary>
+        public JobResult Run(IRun operation)
+        {
+            var result = new JobResult();
+            var errors = new Collection<DriverValidationError>();
+            if (Refused(result, operation.Validate(errors), errors)) return result;
+            try
+            {
+                operation.Run();
+                result.Steps.Add($"{operation.Name}: OK");
+            }
+            catch (Exception e)
+            {
+                result.Steps.Add($"{operation.Name}: FAILED - {e.Message}");
+                result.Failure = $"{operation.Name}: {e.Message}";
+            }
+            return result;
+        }
+
+        private static bool Refused(JobResult result, bool failed, Collection<DriverValidationError> errors)
+        {
+            result.ValidationErrors.AddRange(errors.Select(e => e.ErrorString));
+            if (failed && result.ValidationErrors.Count == 0) result.ValidationErrors.Add("Validation failed");
+            return result.ValidationErrors.Count > 0;
         }
 
         private void RunStep(DriverOperation step, IDictionary<int, byte[]> images, string folder)

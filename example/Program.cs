@@ -54,13 +54,11 @@ foreach (string job in args[1].Split(','))
 {
     Console.WriteLine($"== {job}");
     var jobImages = images.GetValueOrDefault(job, images[""]);
-    if (operation != null)
-        parameters.JobOperation = job switch { "program" => JobOperation.Program, "verify" => JobOperation.Verify, "read" => JobOperation.None, _ => throw new ArgumentException($"Unknown job {job}") };
-    var result = operation != null ? runner.Run(operation) : job switch
+    var result = job switch
     {
-        "program" => runner.Program(jobImages, bce),
-        "verify" => runner.Verify(jobImages),
-        "read" => runner.Read(regions ?? (jobImages.Count > 0 ? jobImages.Keys.ToArray() : new[] { 0 }), folder, jobImages),
+        "program" => operation != null ? RunOperation(JobOperation.Program) : runner.Program(jobImages, bce),
+        "verify" => operation != null ? RunOperation(JobOperation.Verify) : runner.Verify(jobImages),
+        "read" => operation != null ? RunOperation(JobOperation.None) : runner.Read(regions ?? (jobImages.Count > 0 ? jobImages.Keys.ToArray() : new[] { 0 }), folder, jobImages),
         _ => throw new ArgumentException($"Unknown job {job}")
     };
     result.ValidationErrors.ForEach(e => Console.WriteLine($"Validation error: {e}"));
@@ -69,3 +67,9 @@ foreach (string job in args[1].Split(','))
     if (!result.Succeeded) return 1;
 }
 return 0;
+
+JobResult RunOperation(JobOperation jobOperation)
+{
+    parameters.JobOperation = jobOperation;
+    return runner.Run(operation);
+}

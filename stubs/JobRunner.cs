@@ -85,15 +85,8 @@ namespace DeviceProgrammerHost
                 foreach (var step in ((IDriverOperationQueue)Algorithm).ConstructOperationQueue(flow, regions))
                 {
                     string name = step.Operation == null ? $"{step.Type} {string.Join(",", step.EnabledRegions ?? regions)}" : $"{step.Type} {step.Operation.Name}";
-                    try
+                    if (!Ran(result, name, () => RunStep(step, images, folder)))
                     {
-                        RunStep(step, images, folder);
-                        result.Steps.Add($"{name}: OK");
-                    }
-                    catch (Exception e)
-                    {
-                        result.Steps.Add($"{name}: FAILED - {e.Message}");
-                        result.Failure = $"{name}: {e.Message}";
                         var settings = Algorithm.GetType().GetProperty("Parameters")?.GetValue(Algorithm) as StdSpiAlgorithmSettings;
                         if (settings != null) settings.Failures = result.Failure;
                         break;
@@ -113,18 +106,25 @@ namespace DeviceProgrammerHost
         {
             var result = new JobResult();
             var errors = new Collection<DriverValidationError>();
-            if (Refused(result, operation.Validate(errors), errors)) return result;
+            if (!Refused(result, operation.Validate(errors), errors)) Ran(result, operation.Name, operation.Run);
+            return result;
+        }
+
+        /// <summary>Runs one step and records it as OK, or as FAILED with its message and as the job's failure.</summary>
+        private static bool Ran(JobResult result, string name, Action run)
+        {
             try
             {
-                operation.Run();
-                result.Steps.Add($"{operation.Name}: OK");
+                run();
+                result.Steps.Add($"{name}: OK");
+                return true;
             }
             catch (Exception e)
             {
-                result.Steps.Add($"{operation.Name}: FAILED - {e.Message}");
-                result.Failure = $"{operation.Name}: {e.Message}";
+                result.Steps.Add($"{name}: FAILED - {e.Message}");
+                result.Failure = $"{name}: {e.Message}";
+                return false;
             }
-            return result;
         }
 
         private static bool Refused(JobResult result, bool failed, Collection<DriverValidationError> errors)

@@ -207,9 +207,9 @@ namespace AlgoDallariaIs25
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[0], null)); //power up bit
                 }
 
-                // The config step is only queued when programming, so read jobs leave the status
-                // register untouched.
-                if (Parameters.JobOperation == JobOperation.Program)
+                // The config step is only queued when programming and enabled, so read jobs leave
+                // the status register untouched.
+                if (Parameters.JobOperation == JobOperation.Program && PreRegionOperations[1].Enabled)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[1], null)); //config verify
                 }
@@ -224,8 +224,8 @@ namespace AlgoDallariaIs25
                 }
 
 
-                // Check if Erase Conditions is set
-                if (jobEnableCondition == 4 || jobEnableCondition == 3 || jobEnableCondition == 1)
+                // Check if Erase Conditions is set; a verify job never erases
+                if (Parameters.JobOperation == JobOperation.Program && (jobEnableCondition == 4 || jobEnableCondition == 3 || jobEnableCondition == 1))
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));  // Erase then Blank Check
                 }

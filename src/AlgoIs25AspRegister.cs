@@ -62,9 +62,11 @@ namespace AlgoDallariaIs25
             SQspiCommandParameters readRegisterParameters =
                 new SQspiCommandParameters("Read Advanced Sector Protection Register", (uint)_readAspRegCommand, 1, 1, 1);
 
-            // This read supplies value[1], so the second ASP byte is written back unchanged. Its
-            // status is not checked, and value is used as returned.
+            // This read supplies value[1], so the second ASP byte is written back unchanged. A
+            // failed read stops the step before anything is written.
             spiApiResponse status = _api.ReadDataFifo(readRegisterParameters, 0, 1, 2, out var value);
+            if (status.Fail)
+                throw new ViperException(ErrorCodes.AlgoVerifyFailure, $"Failed to Read Advanced Sector Protection Register - {status.ResponseString}");
 
             switch (_parms.JobOperation)
             {
@@ -109,7 +111,9 @@ namespace AlgoDallariaIs25
                     SQspiCommandParameters readthenPrintRegisterParameters =
                      new SQspiCommandParameters("Read Advanced Sector Protection Register", (uint)_readAspRegCommand, 1, 1, 1);
 
-                    _api.ReadDataFifo(readthenPrintRegisterParameters, 0, 1, 1, out var getvalue);
+                    status = _api.ReadDataFifo(readthenPrintRegisterParameters, 0, 1, 1, out var getvalue);
+                    if (status.Fail)
+                        throw new ViperException(ErrorCodes.AlgoVerifyFailure, $"Failed to Read Advanced Sector Protection Register - {status.ResponseString}");
                     Logger.Info($"Read - Advanced Sector Protection Register (Protection Type Mode): 0x{getvalue[0]:X}");
                     break;
             }

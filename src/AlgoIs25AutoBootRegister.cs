@@ -52,8 +52,10 @@ namespace AlgoDallariaIs25
             SQspiCommandParameters readRegisterParameters =
                 new SQspiCommandParameters("Read AutoBoot Register", (uint)_readRegisterCommand, 1, 1, 1);
 
-            // The read status is not checked, so a failed read still stores whatever value holds.
+            // A failed read stops the step before the value is stored.
             spiApiResponse status = _api.ReadDataFifo(readRegisterParameters, 0, 1, 4, out var value);
+            if (status.Fail)
+                throw new ViperException(ErrorCodes.AlgoVerifyFailure, $"Failed to Read AutoBoot Register - {status.ResponseString}");
 
             _parms.AutoBootRegBeforeProgramming = value;
             Array.Reverse(_parms.AutoBootRegBeforeProgramming);
@@ -72,20 +74,19 @@ namespace AlgoDallariaIs25
 
 
                     // The device takes the bytes in the reverse order from AutoBootReg, so the
-                    // array is flipped for the write and flipped back after it. Keep these two
-                    // reversals paired, because verify compares against the restored order.
+                    // array is flipped for the write and flipped back right after it, before a
+                    // failed write throws. Keep these two reversals paired, because verify
+                    // compares against the restored order.
                     Array.Reverse(AutoBootReg);
 
                     spiApiResponse sapiResponse = _api.WriteCmdFifoData(writeRegisterParameters, 0, AutoBootReg, true, true);
+                    Array.Reverse(AutoBootReg);
 
                     if (sapiResponse.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoFailure,
                             $" Failed to write AutoBoot Register - Status:0x{sapiResponse.ResponseValue:X8} - {sapiResponse.ResponseString}");
                     }
-                    // This line must run before verify; if the write throws, AutoBootReg is left
-                    // reversed.
-                    Array.Reverse(AutoBootReg);
                     VerifyStatusRegister();
                     break;
                 //--------------------------
@@ -101,7 +102,9 @@ namespace AlgoDallariaIs25
                         new SQspiCommandParameters("Read AutoBoot Register", (uint)_readRegisterCommand, 1, 1, 1);
 
            
-                    _api.ReadDataFifo(readthenPrintRegisterParameters, 0, 1, 4, out var getValue);
+                    status = _api.ReadDataFifo(readthenPrintRegisterParameters, 0, 1, 4, out var getValue);
+                    if (status.Fail)
+                        throw new ViperException(ErrorCodes.AlgoVerifyFailure, $"Failed to Read AutoBoot Register - {status.ResponseString}");
 
 
                     Array.Reverse(getValue);

@@ -71,9 +71,11 @@ namespace AlgoDallariaIs25
                     var readBackParms = new SQspiCommandParameters("Read PPB Lock Bit", 0xA7, 1, 1, 1, 0, 0, 0); // Command spec parms ...
                     spiApiResponse readBackResponse = _api.ReadDataFifo(readBackParms, 0, 1, 1, out data);
 
+                    if (readBackResponse.Fail)
+                        throw new ViperException(ErrorCodes.EccReadFailure, "Failed to Read PPB Lock Bit - " + readBackResponse.ResponseString);
+
                     // Bit 0 of the PPB lock register must read 1 after the unlock. If it reads 0,
-                    // the routine stops before trying to clear. The status of this read is not
-                    // checked.
+                    // the routine stops before trying to clear.
                     if((data[0] | 0b1111_1110) == 0b1111_1110)
                         throw new ViperException(ErrorCodes.Mismatch, $"The Device is in Password Protection Mode, password unlock command failed to unlock the PPB Lock Bit - Lock Register:0x{data[0]:X}");
                 }

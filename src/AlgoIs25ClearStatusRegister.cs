@@ -43,8 +43,9 @@ namespace AlgoDallariaIs25
         {
             var parms = new SQspiCommandParameters("Read Status Register", 0x05, 1, 1, 1, 0, 0, 0, 0); // Command spec parms ...
             spiApiResponse response =  _api.ReadDataFifo(parms, 0, 1, 1, out byte[] data); // Issue Read Flash lock register command 
-            // The first byte of StatusRegisterBeforeProgramming must already exist. The read
-            // status is not checked before the value is stored.
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.EccReadFailure, "Failed to Read Status Register - " + response.ResponseString);
+            // The first byte of StatusRegisterBeforeProgramming must already exist.
             _parms.StatusRegisterBeforeProgramming[0] = data[0];
 
             parms = new SQspiCommandParameters(

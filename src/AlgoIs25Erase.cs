@@ -113,9 +113,10 @@ namespace AlgoDallariaIs25
                     cmdParmChkStart: 5, cmdParmChkMask: 6, cmdParmChkValue: 0xFFFF_FFFE, cmdParmChkTimout: UInt32.MaxValue);
 
                 var readParms = new SQspiCommandParameters("Read Function Register", 0x48, 1, 1, 1, 0, 0, 0); // Command spec parms ...
-                // The read status is not checked; the lock bits come straight from the returned
-                // byte.
-                _apiV04.ReadDataFifo(readParms, 0, 1, 1, out var data); // Issue Read Flash lock register command 
+                // The lock bits come straight from the returned byte.
+                var readResponse = _apiV04.ReadDataFifo(readParms, 0, 1, 1, out var data); // Issue Read Flash lock register command 
+                if (readResponse.Fail)
+                    throw new ViperException(ErrorCodes.EccReadFailure, "Failed to Read Function Register - " + readResponse.ResponseString);
 
                 byte programmingIrLock = 0x10;
                 for (uint ir = 0; ir < 4; ir++)

@@ -48,10 +48,15 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
 
     public void Run()
     {
-        // Every job first reads the register to record its value before any write. This read's
-        // response is not checked, and the same byte is read again below.
+        // Every job first reads the register to record its value before any write. The same
+        // byte is read again below.
         var cmd = new SQspiCommandParameters("Read Function Register", (uint)_readRegisterCommand);
-        _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytesM);
+        var readResponse = _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytesM);
+        if (readResponse.Fail)
+        {
+            throw new ViperException(ErrorCodes.VerifyIo, "Failed to Read Function Register - " +
+                                                          readResponse.ResponseString);
+        }
         _parms.FunctionRegisterBeforeProgramming = bytesM[0];
 
         switch (_parms.JobOperation)
@@ -77,7 +82,12 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
             case JobOperation.None:
 
                 cmd = new SQspiCommandParameters("Read Function Register", (uint)_readRegisterCommand);
-                _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytes);
+                readResponse = _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytes);
+                if (readResponse.Fail)
+                {
+                    throw new ViperException(ErrorCodes.VerifyIo, "Failed to Read Function Register - " +
+                                                                  readResponse.ResponseString);
+                }
                 Logger.Info($"Read - Function Register: 0x{bytes[0]:X2}");
                 // This overwrites the configured value with what the chip holds, so a later
                 // Validate checks that value.

@@ -158,7 +158,8 @@ namespace AlgoDallariaIs25
         {
             SQspiCommandParameters fifoParams = new SQspiCommandParameters("Read Password Register", _readPassRegCommand, 1, 1, 1, 0, 0, 0);
 
-            _api.ReadDataFifo(fifoParams, 0, 1, 8, out var data);
+            var ret = _api.ReadDataFifo(fifoParams, 0, 1, 8, out var data);
+            if (ret.Fail) { throw new ViperException(ErrorCodes.DataVerificationComparisonFailure, $"Failed to Read Password Register - {ret.ResponseString}"); }
 
             // Reversed so the result is in the same byte order as Password, with bits 63-0 running
             // from the first byte to the last.
@@ -169,7 +170,8 @@ namespace AlgoDallariaIs25
         {
             SQspiCommandParameters fifoParams = new SQspiCommandParameters("Read Protection Mode from ASP", _readAspRegCommand, 1, 1, 1, 0, 0, 0);
 
-            _api.ReadDataFifo(fifoParams, 0, 1, 1, out var data);
+            var ret = _api.ReadDataFifo(fifoParams, 0, 1, 1, out var data);
+            if (ret.Fail) { throw new ViperException(ErrorCodes.DataVerificationComparisonFailure, $"Failed to Read Advanced Sector Protection Register - {ret.ResponseString}"); }
 
             // True only when every bit other than bit 2 is clear; OR with 0xFB sets all the
             // others, so for example 0x04 gives 0xFF (false) and 0x00 gives 0xFB (true).

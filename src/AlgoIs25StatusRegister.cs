@@ -111,9 +111,10 @@ namespace AlgoDallariaIs25
                             Transferwidth.SPI,
                             (uint)DummyClocks.NoDummyClocks, 0, 0);
                         byte[] readData;
-                        // Reads exactly one byte. The response is not checked here, unlike in
-                        // VerifyStatusRegister.
-                        _api.ReadDataFifo(cmdCfgReg, 0, 1, 1, out readData);
+                        // Reads exactly one byte.
+                        var response = _api.ReadDataFifo(cmdCfgReg, 0, 1, 1, out readData);
+                        if (response.Fail)
+                            throw new ViperException(ErrorCodes.DriverDeviceConfigurationError, "Failed to Read Status Register - " + response.ResponseString);
 
                         Logger.Info($"Read - Status Register: 0x{readData[0]:X2}");
 

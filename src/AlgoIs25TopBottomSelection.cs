@@ -96,7 +96,9 @@ namespace AlgoDallariaIs25
                                                 Transferwidth.SPI, 0, 0, 0);
             byte[] readData;
             // Two bytes are read. Index 1 is the byte the selection is compared against in verify.
-            _api.ReadDataFifo(command, 0, 1, 2, out readData);
+            spiApiResponse response = _api.ReadDataFifo(command, 0, 1, 2, out readData);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.DriverDeviceConfigurationError, "Failed to Read Advanced Sector Protection Register - " + response.ResponseString);
             _parms.AspRegBeforeProgramming = (byte[])readData.Clone();
             Array.Reverse(_parms.AspRegBeforeProgramming);
 
@@ -123,7 +125,7 @@ namespace AlgoDallariaIs25
                                                                     Transferwidth.SPI, 0, 0, 0);
                             // The first byte is written back exactly as it was read, and only the
                             // second byte carries the selection.
-                            var response = _api.WriteCmdFifoData(cmdCfgReg, 0, new byte[2] { readData[0], (byte)TopBottomSelection }, true);
+                            response = _api.WriteCmdFifoData(cmdCfgReg, 0, new byte[2] { readData[0], (byte)TopBottomSelection }, true);
                             if (response.Fail)
                                 throw new ViperException(ErrorCodes.SerialIoFailure, "Failed to Write Advanced Sector Protection Register - " + response.ResponseString);
                         }
@@ -138,8 +140,8 @@ namespace AlgoDallariaIs25
                     break;
                 case JobOperation.None:
                     {
-                        // Re-reads the register rather than reusing the earlier read. The response
-                        // is not checked, and only the second byte is logged.
+                        // Re-reads the register rather than reusing the earlier read. Only the
+                        // second byte is logged.
                         command = new SQspiCommandParameters
                                         ("Read Advanced Sector Protection Register",
                                         _readAspRegCommand,
@@ -147,7 +149,9 @@ namespace AlgoDallariaIs25
                                         AddressSizeInBytes.ZeroBytes,
                                         Transferwidth.SPI, 0, 0, 0);
                         byte[] data;
-                        _api.ReadDataFifo(command, 0, 1, 2, out data);
+                        response = _api.ReadDataFifo(command, 0, 1, 2, out data);
+                        if (response.Fail)
+                            throw new ViperException(ErrorCodes.DriverDeviceConfigurationError, "Failed to Read Advanced Sector Protection Register - " + response.ResponseString);
                         Logger.Info($"Read - Advanced Sector Protection Register (Top Bottom Selection) - Bit:[7-0] from device: 0x{data[1]:X}");
                         break;
                     }

@@ -38,6 +38,7 @@ public class Is25Tests
         var runner = Runner();
         runner.Program(new Dictionary<int, byte[]> { [0] = Flash }, 4);
         Assert.True(runner.Verify(new Dictionary<int, byte[]> { [0] = Flash }).Succeeded);
+        Assert.True(runner.Verify(new Dictionary<int, byte[]> { [0] = Flash }, 1).Succeeded);
 
         var changed = (byte[])Flash.Clone();
         changed[0x345] ^= 0x10;

@@ -59,6 +59,7 @@ public class LpJobTests
         var runner = Runner();
         runner.Program(Images, 3);
         Assert.True(runner.Verify(Images).Succeeded);
+        Assert.True(runner.Verify(Images, 1).Succeeded);
 
         var changed = new Dictionary<int, byte[]>(Images) { [3] = (byte[])Images[3].Clone() };
         changed[3][0x20] ^= 1;

@@ -57,6 +57,7 @@ public class LxJobTests
         var runner = Runner();
         runner.Program(Images, 1);
         Assert.True(runner.Verify(Images).Succeeded);
+        Assert.True(runner.Verify(Images, 1).Succeeded);
 
         runner.ApplySetting("LockBits=3,5-8");
         Assert.Contains("Lock Bits Index 8 - Address 0x100000 - Expected:0x00 - Actual:0xFF", runner.Verify(Images).Failure);
@@ -170,6 +171,19 @@ public class LxJobTests
         if (refused) Assert.Throws<ViperException>(check.Run);
         else check.Run();
         Assert.Equal(register, settings.ProtManRegisterBeforeProgramming);
+    }
+
+    [Fact]
+    public void PasswordStepFailsOnAFailedReadOfThePasswordOrTheProtectionMode()
+    {
+        var (fpga, settings) = Chip();
+        settings.JobOperation = JobOperation.Program;
+        var password = new AlgoIs25xXxxxPassword(fpga, settings) { Password = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 } };
+
+        fpga.Failing.Add(0x27);
+        Assert.Contains("Failed to Read Password Register", Assert.Throws<ViperException>(password.Run).Message);
+        fpga.Failing.Add(0x2D);
+        Assert.Contains("Failed to Read Protection Mode from ASP", Assert.Throws<ViperException>(password.Run).Message);
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 using AlgoApi;
 using AlgoFoundation;
 
-/// <summary>Passes every call on to a simulated FPGA, records erases and lets a test change what a read returns.</summary>
+/// <summary>Passes every call on to a simulated FPGA, records erases and lets a test change what a read returns or fail a command.</summary>
 public class RecordingFpga : IAlgoFpgaV04
 {
     private readonly AlgoFpgaApiv04 _fpga;
@@ -11,9 +11,12 @@ public class RecordingFpga : IAlgoFpgaV04
     public SimulatedPart Part => _fpga.Part;
     public List<string> Erases { get; } = new();
     public Func<uint, byte[], byte[]> OnRead { get; set; } = (command, data) => data;
+    public HashSet<uint> Failing { get; } = new();
 
     public spiApiResponse ReadDataFifo(SQspiCommandParameters cmd, uint address, uint n, uint length, out byte[] data)
     {
+        data = new byte[length];
+        if (Failing.Contains(cmd.Command)) return spiApiResponse.Failed($"no answer to 0x{cmd.Command:X2}");
         var response = _fpga.ReadDataFifo(cmd, address, n, length, out data);
         data = OnRead(cmd.Command, data);
         return response;
@@ -26,7 +29,7 @@ public class RecordingFpga : IAlgoFpgaV04
     }
 
     public spiApiResponse WriteCmdFifoData(SQspiCommandParameters cmd, uint address, byte[] data, bool enableDeviceSelect = true, bool enableWp = true) =>
-        _fpga.WriteCmdFifoData(cmd, address, data, enableDeviceSelect, enableWp);
+        Failing.Contains(cmd.Command) ? spiApiResponse.Failed($"no answer to 0x{cmd.Command:X2}") : _fpga.WriteCmdFifoData(cmd, address, data, enableDeviceSelect, enableWp);
     public spiApiResponse BeginWriteData(SQspiCommandParameters cmd, long numberOfSlices, long sliceSize, long address, long pageSize) =>
         _fpga.BeginWriteData(cmd, numberOfSlices, sliceSize, address, pageSize);
     public spiApiResponse BeginVerifyData(SQspiCommandParameters cmd, long numberOfSlices, long pageSize, long sliceSize, long address, long chunk) =>

@@ -160,6 +160,24 @@ public class RegisterOperationTests
     }
 
     [Fact]
+    public void AFailedReadOrWriteStopsTheStepAndLeavesTheRegistersAndSettingsAsTheyWere()
+    {
+        var password = new AlgoIs25PasswordRegister(_fpga, _parms) { Password = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 } };
+        var autoBoot = new AlgoIs25AutoBootRegister(_fpga, _parms) { AutoBootReg = new byte[] { 0x00, 0x12, 0x34, 0x56 } };
+        _fpga.Failing.Add(0x2B);
+        _fpga.Failing.Add(0x15);
+
+        Assert.Contains("Failed to Read Advanced Sector Protection Register", Refused(new AlgoIs25AspRegister(_fpga, _parms), JobOperation.Program));
+        Assert.Contains("Failed to Read Advanced Sector Protection Register", Refused(new AlgoIs25TopBottomSelection(_fpga, _parms)
+            { TopBottomSelection = AlgoIs25TopBottomSelection.TopBottomOption.TopProtectionSelected }, JobOperation.Program));
+        Assert.Contains("Failed to Read Advanced Sector Protection Register", Refused(password, JobOperation.Program));
+        Assert.Contains("Failed to write AutoBoot Register", Refused(autoBoot, JobOperation.Program));
+
+        Assert.Equal(new byte[] { 0xFF, 0xFF }, new[] { Chip("ASP").Get(0), Chip("ASP").Get(1) });
+        Assert.Equal(new byte[] { 0x00, 0x12, 0x34, 0x56 }, autoBoot.AutoBootReg);
+    }
+
+    [Fact]
     public void ValidateRefusesValuesOutsideTheMasksAndBadLists()
     {
         var operations = new IRun[]

@@ -61,6 +61,7 @@ public class WjJobTests
         var runner = Runner();
         runner.Program(Images, 4);
         Assert.True(runner.Verify(Images).Succeeded);
+        Assert.True(runner.Verify(Images, 1).Succeeded);
 
         runner.ApplySetting("StatusReg3=0x20");
         Assert.Contains("Status Register 3 - Bit:[7-0] - Expected:0x20 - Actual:0x60", runner.Verify(Images).Failure);

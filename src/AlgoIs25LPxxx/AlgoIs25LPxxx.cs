@@ -276,8 +276,8 @@ namespace AlgoDallariaIs25.AlgoIs25LPxxx
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
-                // Execute the erase operation only if the operation requires it
-                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 1)
+                // Execute the erase operation only if the operation requires it, and never in the verify flow
+                if (Parameters.JobOperation == JobOperation.Program && (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 1))
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 }

@@ -18,11 +18,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
         private byte _clearValue1;
         private byte _clearValue2;
         private byte _clearValue3;
-        /// <summary>
-        /// This field is static, so every instance shares one mask and the most recently
-        /// constructed instance sets it.
-        /// </summary>
-        private static byte _maskOtpBitsRegister2;
+        private byte _maskOtpBitsRegister2;
 
 
         public bool Optional
@@ -69,7 +65,11 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             // Verify the Status Register 1
             command = new SQspiCommandParameters("Read Status Register 1", 0x05, 1, 1, 1);
             byte[] buffer;
-            _api.ReadDataFifo(command, 0, 1, 1, out buffer);
+            statusRegister = _api.ReadDataFifo(command, 0, 1, 1, out buffer);
+            if (statusRegister.Fail)
+            {
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 1 - {statusRegister.ResponseString}");
+            }
             // Bits outside the usable mask are ignored on read-back. The clear value must itself
             // fall inside the mask, or the compare can never pass.
             if (_clearValue1 != (buffer[0] & _parms.Is25StatusRegisterMask[0]))
@@ -88,7 +88,11 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             // Verify the Status Register 2
             command = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 1, 1);
             byte[] buffer2;
-            _api.ReadDataFifo(command, 0, 1, 1, out buffer2);
+            statusRegister = _api.ReadDataFifo(command, 0, 1, 1, out buffer2);
+            if (statusRegister.Fail)
+            {
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 2 - {statusRegister.ResponseString}");
+            }
             // Lock bits that were already set are masked out, so a locked info row does not make
             // this verify fail.
             if (_clearValue2 != (buffer2[0] & _maskOtpBitsRegister2 & _parms.Is25StatusRegisterMask[1]))
@@ -107,7 +111,11 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             // Verify the Status Register 3
             command = new SQspiCommandParameters("Read Status Register 2", 0x15, 1, 1, 1);
             byte[] buffer3;
-            _api.ReadDataFifo(command, 0, 1, 1, out buffer3);
+            statusRegister = _api.ReadDataFifo(command, 0, 1, 1, out buffer3);
+            if (statusRegister.Fail)
+            {
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 3 - {statusRegister.ResponseString}");
+            }
             if (_clearValue3 != (buffer3[0] & _parms.Is25StatusRegisterMask[2]))
             {
                 throw new ViperException(ErrorCodes.UnSupportedOperation, $"Status Register 1 - Bit:[7-0] - Expected:0x{_clearValue3:X} - Actual:0x{buffer3[0]:X}");

@@ -260,10 +260,11 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
                     operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
                 // Erase is queued before the memory verify and the region writes, so programming
-                // always starts from an erased device.
-                if (jobBceProcess == (int)JobBceProcessOption.BlankCheckEraseProgramVerifyProtect ||
+                // always starts from an erased device. The verify-only flow never erases.
+                if (Parameters.JobOperation == JobOperation.Program &&
+                    (jobBceProcess == (int)JobBceProcessOption.BlankCheckEraseProgramVerifyProtect ||
                     jobBceProcess == (int)JobBceProcessOption.EraseCrcCheckProgramVerifyProtect ||
-                    jobBceProcess == (int)JobBceProcessOption.EraseProgramVerifyProtect)
+                    jobBceProcess == (int)JobBceProcessOption.EraseProgramVerifyProtect))
                 {
                     operations.Enqueue(new DriverOperation(DriverOperationType.Erase,
                         EraseOperation));

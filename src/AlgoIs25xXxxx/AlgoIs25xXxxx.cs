@@ -391,9 +391,10 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
-                if (jobBceProcessEnum == (int)JobBceProcessOption.BlankCheckEraseProgramVerifyProtect ||
+                if (Parameters.JobOperation == JobOperation.Program &&
+                    (jobBceProcessEnum == (int)JobBceProcessOption.BlankCheckEraseProgramVerifyProtect ||
                     jobBceProcessEnum == (int)JobBceProcessOption.EraseCrcCheckProgramVerifyProtect ||
-                    jobBceProcessEnum == (int)JobBceProcessOption.EraseProgramVerifyProtect)
+                    jobBceProcessEnum == (int)JobBceProcessOption.EraseProgramVerifyProtect))
                 {
                     operations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 }

@@ -150,7 +150,9 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
         {
             SQspiCommandParameters readParameters = new("Read Password Register", _readPassRegCommand, 0x01, 0x00, 0x01, 0x00, 0x00, 0x00);
 
-            _api.ReadDataFifo(readParameters, 0x00, 0x01, 0x08, out byte[] buffer);
+            spiApiResponse apiResp = _api.ReadDataFifo(readParameters, 0x00, 0x01, 0x08, out byte[] buffer);
+            if (apiResp.Fail)
+                throw new ViperException(ErrorCodes.Other, "Failed to Read Password Register - " + apiResp.ResponseString);
 
             // The 8 bytes read are reversed to match the order used by Password.
             return buffer.Reverse().ToArray();
@@ -165,7 +167,9 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             SQspiCommandParameters readParameters = new("Read Protection Mode from ASP", _readAspRegCommand, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00);
 
             //assert which protection mode is invoked
-            _api.ReadDataFifo(readParameters, 0x00, 0x01, 0x01, out byte[] aspReg);
+            spiApiResponse apiResp = _api.ReadDataFifo(readParameters, 0x00, 0x01, 0x01, out byte[] aspReg);
+            if (apiResp.Fail)
+                throw new ViperException(ErrorCodes.Other, "Failed to Read Protection Mode from ASP - " + apiResp.ResponseString);
 
             return (aspReg[0] | 0xFB) == 0xFB ? true : false;
         }

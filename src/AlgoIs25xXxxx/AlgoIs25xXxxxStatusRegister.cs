@@ -74,9 +74,8 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     SQspiCommandParameters readStatusRegister = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1);
                     byte[] buffer;
 
-                    // In the read flow, the response from the read is not checked, so buffer is
-                    // used as returned.
-                    _api.ReadDataFifo(readStatusRegister, 0, 1, 1, out buffer);
+                    spiApiResponse readStatus = _api.ReadDataFifo(readStatusRegister, 0, 1, 1, out buffer);
+                    if (readStatus.Fail) { throw new ViperException(ErrorCodes.DeviceIO, "Failed to Read Status Register - " + readStatus.ResponseString); }
 
                     Logger.Info($"Read - Status Register: 0x{buffer[0]:X2}");
                     StatusReg = buffer[0];

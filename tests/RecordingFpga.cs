@@ -15,8 +15,11 @@ public class RecordingFpga : IAlgoFpgaV04
 
     public spiApiResponse ReadDataFifo(SQspiCommandParameters cmd, uint address, uint n, uint length, out byte[] data)
     {
-        data = new byte[length];
-        if (Failing.Contains(cmd.Command)) return spiApiResponse.Failed($"no answer to 0x{cmd.Command:X2}");
+        if (Failing.Contains(cmd.Command))
+        {
+            data = new byte[length];
+            return spiApiResponse.Failed($"no answer to 0x{cmd.Command:X2}");
+        }
         var response = _fpga.ReadDataFifo(cmd, address, n, length, out data);
         data = OnRead(cmd.Command, data);
         return response;

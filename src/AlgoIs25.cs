@@ -144,11 +144,11 @@ namespace AlgoDallariaIs25
                 BankAddressRegisterMask = BankAddressRegisterMask,
                 StatusRegisterMask = 0x000000FC // Hex value = 11111100 // - See[1])
             };
-            System.Collections.Generic.IDictionary<string, string> fileSizeLeds =
+            System.Collections.Generic.IDictionary<string, string> flashParams =
                 new System.Collections.Generic.Dictionary<string, string>();
             
             // Creating standard operations
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, fileSizeLeds, FpgaApiV04, Parameters,
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashParams, FpgaApiV04, Parameters,
                 flashReadParameters, flashProgramPageParameters);
 
             MemoryRegions.Add(FlashCrc32);

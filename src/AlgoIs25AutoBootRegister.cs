@@ -87,12 +87,12 @@ namespace AlgoDallariaIs25
                         throw new ViperException(ErrorCodes.AlgoFailure,
                             $" Failed to write AutoBoot Register - Status:0x{sapiResponse.ResponseValue:X8} - {sapiResponse.ResponseString}");
                     }
-                    VerifyStatusRegister();
+                    VerifyAutoBootRegister();
                     break;
                 //--------------------------
 
                 case JobOperation.Verify: // Verify
-                    VerifyStatusRegister();
+                    VerifyAutoBootRegister();
 
                     break;
                 //-------------------------------
@@ -114,7 +114,7 @@ namespace AlgoDallariaIs25
             }
         }
 
-        private void VerifyStatusRegister()
+        private void VerifyAutoBootRegister()
         {
             SQspiCommandParameters readRegisterParameters = new SQspiCommandParameters("Read AutoBoot Register",
                 (uint)_readRegisterCommand, 1, 1, 1);

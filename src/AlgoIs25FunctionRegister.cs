@@ -51,13 +51,13 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
         // Every job first reads the register to record its value before any write. The same
         // byte is read again below.
         var cmd = new SQspiCommandParameters("Read Function Register", (uint)_readRegisterCommand);
-        var readResponse = _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytesM);
+        var readResponse = _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytesIn);
         if (readResponse.Fail)
         {
             throw new ViperException(ErrorCodes.VerifyIo, "Failed to Read Function Register - " +
                                                           readResponse.ResponseString);
         }
-        _parms.FunctionRegisterBeforeProgramming = bytesM[0];
+        _parms.FunctionRegisterBeforeProgramming = bytesIn[0];
 
         switch (_parms.JobOperation)
         {
@@ -73,11 +73,11 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
                 }
 
                 // Program and Verify share the same check after the write.
-                VerifyStatusRegister();
+                VerifyFunctionRegister();
                 break;
             case JobOperation.Verify:
 
-                VerifyStatusRegister();
+                VerifyFunctionRegister();
                 break;
             case JobOperation.None:
 
@@ -96,7 +96,7 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
         }
     }
 
-    void VerifyStatusRegister()
+    void VerifyFunctionRegister()
     {
         SQspiCommandParameters readCommand = new SQspiCommandParameters("Read Function Register", 0x48);
         var readResponse = _api.ReadDataFifo(readCommand, 0, 1, 1, out byte[] bytes);

@@ -178,8 +178,8 @@ namespace AlgoDallariaIs25
             var ret = _api.ReadDataFifo(fifoParams, (uint)GetAddressFromRegionIndex(0), 1, 1, out var data);
             if (ret.Fail) { throw new ViperException(ErrorCodes.DataVerificationComparisonFailure, $"Failed to Read PPB Sector - {ret.ResponseString}"); }
 
-            var lastRegisterHighestAddress = data[0];
-            var prevRegisterLowestAddress = 0;
+            var currentRangeValue = data[0];
+            var currentRangeStart = 0;
 
             _parms.PpbSettingsAfterProgramming = "";
 
@@ -192,30 +192,30 @@ namespace AlgoDallariaIs25
                 // it plus a single-entry range.
                 if (i == _numberOfPpbRegisters - 1)
                 {
-                    if (newData[0] == lastRegisterHighestAddress)
+                    if (newData[0] == currentRangeValue)
                     {
-                        if (readFromMasterFlag == 1) { Logger.Info($"Persistent Protection Registers {prevRegisterLowestAddress} - {i} == {FormatPpbValue(lastRegisterHighestAddress)}"); }
-                        _parms.PpbSettingsAfterProgramming += $"Persistent Protection Registers {prevRegisterLowestAddress} - {i} == {FormatPpbValue(lastRegisterHighestAddress)}, ";
+                        if (readFromMasterFlag == 1) { Logger.Info($"Persistent Protection Registers {currentRangeStart} - {i} == {FormatPpbValue(currentRangeValue)}"); }
+                        _parms.PpbSettingsAfterProgramming += $"Persistent Protection Registers {currentRangeStart} - {i} == {FormatPpbValue(currentRangeValue)}, ";
                     }
                     else
                     {
                         if (readFromMasterFlag == 1)
                         {
-                            Logger.Info($"Persistent Protection Registers {prevRegisterLowestAddress} - {i - 1} == {FormatPpbValue(lastRegisterHighestAddress)}");
+                            Logger.Info($"Persistent Protection Registers {currentRangeStart} - {i - 1} == {FormatPpbValue(currentRangeValue)}");
                             Logger.Info($"Persistent Protection Registers {i} - {i} == {FormatPpbValue(newData[0])}");
                         }
-                        _parms.PpbSettingsAfterProgramming += $"Persistent Protection Registers {prevRegisterLowestAddress} - {i - 1} == {FormatPpbValue(lastRegisterHighestAddress)}, ";
+                        _parms.PpbSettingsAfterProgramming += $"Persistent Protection Registers {currentRangeStart} - {i - 1} == {FormatPpbValue(currentRangeValue)}, ";
                         _parms.PpbSettingsAfterProgramming += $"Persistent Protection Registers {i} - {i} == {FormatPpbValue(newData[0])}, ";
                     }
                 }
                 else
                 {
-                    if (newData[0] != lastRegisterHighestAddress)
+                    if (newData[0] != currentRangeValue)
                     {
-                        if (readFromMasterFlag == 1) { Logger.Info($"Persistent Protection Registers {prevRegisterLowestAddress} - {i - 1} == {FormatPpbValue(lastRegisterHighestAddress)}"); }
-                        _parms.PpbSettingsAfterProgramming += $"Persistent Protection Registers {prevRegisterLowestAddress} - {i - 1} == {FormatPpbValue(lastRegisterHighestAddress)}, ";
-                        lastRegisterHighestAddress = newData[0];
-                        prevRegisterLowestAddress = i;
+                        if (readFromMasterFlag == 1) { Logger.Info($"Persistent Protection Registers {currentRangeStart} - {i - 1} == {FormatPpbValue(currentRangeValue)}"); }
+                        _parms.PpbSettingsAfterProgramming += $"Persistent Protection Registers {currentRangeStart} - {i - 1} == {FormatPpbValue(currentRangeValue)}, ";
+                        currentRangeValue = newData[0];
+                        currentRangeStart = i;
                     }
                 }
             }

@@ -56,19 +56,19 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
         {
             // Write The Status Register 1
             SQspiCommandParameters command = new SQspiCommandParameters("Write Status Register 1", 0x01, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
-            spiApiResponse statusRegister = _api.WriteCmdFifoData(command, 0, new[] { _clearValue1 }, true, true);
-            if (statusRegister.Fail)
+            spiApiResponse response = _api.WriteCmdFifoData(command, 0, new[] { _clearValue1 }, true, true);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to write Status Register 1 - Status: 0x{statusRegister.ResponseValue:X}");
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to write Status Register 1 - Status: 0x{response.ResponseValue:X}");
             }
 
             // Verify the Status Register 1
             command = new SQspiCommandParameters("Read Status Register 1", 0x05, 1, 1, 1);
             byte[] buffer;
-            statusRegister = _api.ReadDataFifo(command, 0, 1, 1, out buffer);
-            if (statusRegister.Fail)
+            response = _api.ReadDataFifo(command, 0, 1, 1, out buffer);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 1 - {statusRegister.ResponseString}");
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 1 - {response.ResponseString}");
             }
             // Bits outside the usable mask are ignored on read-back. The clear value must itself
             // fall inside the mask, or the compare can never pass.
@@ -79,19 +79,19 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
 
             // Write The Status Register 2
             command = new SQspiCommandParameters("Write Status Register 2", 0x31, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
-            statusRegister = _api.WriteCmdFifoData(command, 0, new[] { _clearValue2 }, true, true);
-            if (statusRegister.Fail)
+            response = _api.WriteCmdFifoData(command, 0, new[] { _clearValue2 }, true, true);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to write Status Register 2 - Status: 0x{statusRegister.ResponseValue:X}");
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to write Status Register 2 - Status: 0x{response.ResponseValue:X}");
             }
 
             // Verify the Status Register 2
             command = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 1, 1);
             byte[] buffer2;
-            statusRegister = _api.ReadDataFifo(command, 0, 1, 1, out buffer2);
-            if (statusRegister.Fail)
+            response = _api.ReadDataFifo(command, 0, 1, 1, out buffer2);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 2 - {statusRegister.ResponseString}");
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 2 - {response.ResponseString}");
             }
             // Lock bits that were already set are masked out, so a locked info row does not make
             // this verify fail.
@@ -102,19 +102,19 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
 
             // Write The Status Register 3
             command = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
-            statusRegister = _api.WriteCmdFifoData(command, 0, new[] { _clearValue3 }, true, true);
-            if (statusRegister.Fail)
+            response = _api.WriteCmdFifoData(command, 0, new[] { _clearValue3 }, true, true);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to write Status Register 2 - Status: 0x{statusRegister.ResponseValue:X}");
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to write Status Register 2 - Status: 0x{response.ResponseValue:X}");
             }
 
             // Verify the Status Register 3
             command = new SQspiCommandParameters("Read Status Register 2", 0x15, 1, 1, 1);
             byte[] buffer3;
-            statusRegister = _api.ReadDataFifo(command, 0, 1, 1, out buffer3);
-            if (statusRegister.Fail)
+            response = _api.ReadDataFifo(command, 0, 1, 1, out buffer3);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 3 - {statusRegister.ResponseString}");
+                throw new ViperException(ErrorCodes.UnSupportedOperation, $"Failed to Read Status Register 3 - {response.ResponseString}");
             }
             if (_clearValue3 != (buffer3[0] & _parms.Is25StatusRegisterMask[2]))
             {

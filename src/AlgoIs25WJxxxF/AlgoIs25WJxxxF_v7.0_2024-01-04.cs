@@ -188,7 +188,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             string uniqueId = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
             string statusBefore = FpgaApi.CreateStringFromBuffer("", Parameters.StatusRegisterBeforeProgramming);
             string statusAfter = FpgaApi.CreateStringFromBuffer("", Parameters.StatusRegisterAfterProgramming);
-            string progammedBytes = $"{Parameters.ProgrammedBytes:X8}";
+            string programmedBytes = $"{Parameters.ProgrammedBytes:X8}";
 
             var results = new
             {
@@ -198,7 +198,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
                 uniqueId = uniqueId.TrimEnd(' '),
                 StatusRegBefore = statusBefore.Substring(0, 9).TrimEnd(' '),
                 StatusRegAfter = statusAfter.Substring(0, 9).TrimEnd(' '),
-                ProgammedBytes = progammedBytes.TrimEnd(' '),
+                ProgammedBytes = programmedBytes.TrimEnd(' '),
                 Failures = Parameters.Failures.TrimEnd(' ')
             };
 

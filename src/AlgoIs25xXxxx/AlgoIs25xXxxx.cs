@@ -275,7 +275,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             var manId = $"{Parameters.ChipId[0]:X2}";
             var memoryType = $"{Parameters.ChipId[1]:X2} {Parameters.ChipId[2]:X2}";
 
-            var ocrIdString = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
+            var uniqueIdString = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
 
             var statusRegistersBeforeProgramming = $"{Parameters.StatusRegisterBeforeProgramming[0]:X2}";
             var statusRegistersAfterProgramming = $"{Parameters.StatusRegisterAfterProgramming[0]:X2}";
@@ -300,13 +300,13 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
 
             var programBytes = $"{Parameters.ProgrammedBytes:X8}";
 
-            var str =
+            var deviceInfo =
                 new
                 {
                     DUTID = dutId.TrimEnd(' '),
                     MANID = manId.TrimEnd(' '),
                     DEVICE_TYPE = memoryType.TrimEnd(' '),
-                    UID = ocrIdString.TrimEnd(' '),
+                    UID = uniqueIdString.TrimEnd(' '),
 
                     STATUS_REGISTER_BEFORE = statusRegistersBeforeProgramming.TrimEnd(' '),
                     STATUS_REGISTER_AFTER = statusRegistersAfterProgramming.TrimEnd(' '),
@@ -330,7 +330,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
 
             var extraInfo = new { };
             // Serialize the object into the json string
-            var jsonString = JsonConvert.SerializeObject(new { DATA = str, ERRORS = extraInfo });
+            var jsonString = JsonConvert.SerializeObject(new { DATA = deviceInfo, ERRORS = extraInfo });
             BaseAlgo.Logger.Info("{0}", jsonString);
 
 

@@ -85,19 +85,19 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
         /// </summary>
         public void Run()
         {
-            // Only the default job operation passes 1 here, which is the one path where the sector
-            // summary is also written to the log.
+            // Only JobOperation.None passes 1 here, which is the one path where the sector summary
+            // is also written to the log.
             int readFromMasterFlag = 0;
-            // Masking programs the bits and then reads them back, and Reading only checks them.
-            // The default operation only summarises, and any other operation does nothing.
+            // Program writes the bits and then reads them back, and Verify only checks them. None
+            // only summarises, and any other operation does nothing.
             switch ((JobOperation)_parms.JobOperation)
             {
                 case JobOperation.Program:
                     ProgramLockBits();
-                    VerifyPersistentProtectionBits();
+                    VerifyLockBits();
                     return;
                 case JobOperation.Verify:
-                    VerifyPersistentProtectionBits();
+                    VerifyLockBits();
                     return;
                 case default(JobOperation):
                     readFromMasterFlag = 1;
@@ -111,7 +111,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
         /// Rebuilds the summary and then checks every sector's lock byte against Regions. It throws
         /// on the first read failure or the first mismatch.
         /// </summary>
-        private void VerifyPersistentProtectionBits()
+        private void VerifyLockBits()
         {
 
             ReadSectorProtection(0);
@@ -156,7 +156,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             // This is the value of the run currently open. The loop closes a run and starts a new
             // one whenever it sees a different value.
             byte current_lock_bits_val = actualLockBits[0];
-            int last_lock_bit_addr = 0;
+            int current_run_start = 0;
             // The summary is cleared before it is rebuilt, so repeated calls never pile up old
             // text.
             _parms.PpbSettingsAfterProgramming = "";
@@ -179,19 +179,19 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     if (actualLockBits[0] == current_lock_bits_val)
                     {
                         if (readFromMasterFlag == 1)
-                            Logger.Info($"Lock Bits {last_lock_bit_addr} - {index} == {FormatValue(current_lock_bits_val)}");
+                            Logger.Info($"Lock Bits {current_run_start} - {index} == {FormatValue(current_lock_bits_val)}");
 
-                        _parms.PpbSettingsAfterProgramming += $"Lock Bits {last_lock_bit_addr} - {index} == {FormatValue(current_lock_bits_val)}, ";
+                        _parms.PpbSettingsAfterProgramming += $"Lock Bits {current_run_start} - {index} == {FormatValue(current_lock_bits_val)}, ";
                     }
                     // new lock bit value detected, print only the last sector number
                     else
                     {
                         if (readFromMasterFlag == 1)
                         {
-                            Logger.Info($"Lock Bits {last_lock_bit_addr} - {index - 1} == {FormatValue(current_lock_bits_val)}");
+                            Logger.Info($"Lock Bits {current_run_start} - {index - 1} == {FormatValue(current_lock_bits_val)}");
                             Logger.Info($"Lock Bits {index} - {index} == {FormatValue(actualLockBits[0])}");
                         }
-                        _parms.PpbSettingsAfterProgramming += $"Lock Bits {last_lock_bit_addr} - {index - 1} == {FormatValue(current_lock_bits_val)}, ";
+                        _parms.PpbSettingsAfterProgramming += $"Lock Bits {current_run_start} - {index - 1} == {FormatValue(current_lock_bits_val)}, ";
                         _parms.PpbSettingsAfterProgramming += $"Lock Bits {index} - {index} == {FormatValue(actualLockBits[0])}, ";
                     }
                 }
@@ -203,10 +203,10 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     if (actualLockBits[0] != current_lock_bits_val)
                     {
                         if (readFromMasterFlag == 1)
-                            Logger.Info($"Lock Bits {last_lock_bit_addr} - {index - 1} == {FormatValue(current_lock_bits_val)}");
-                        _parms.PpbSettingsAfterProgramming += $"Lock Bits {last_lock_bit_addr} - {index - 1} == {FormatValue(current_lock_bits_val)}, ";
+                            Logger.Info($"Lock Bits {current_run_start} - {index - 1} == {FormatValue(current_lock_bits_val)}");
+                        _parms.PpbSettingsAfterProgramming += $"Lock Bits {current_run_start} - {index - 1} == {FormatValue(current_lock_bits_val)}, ";
                         current_lock_bits_val = actualLockBits[0];
-                        last_lock_bit_addr = index;
+                        current_run_start = index;
                     }
                 }
             }
@@ -239,8 +239,8 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
                     uint address = (uint)GetAddressFromRegionIndex(i);
                     // The empty payload sends only the command and the address. The polling fields
                     // tell the FPGA how to wait for completion and what result to expect.
-                    SQspiCommandParameters sigmaProgramWriteOptions = new SQspiCommandParameters("Set Lock Bit", _writeCommand, 1, 1, 1, 4, preBuffer: 0, postBuffer: 0, cmdParmChkStart: 0x05, cmdParmChkMask: 6, cmdParmChkValue: 0xFC, cmdParmChkCompare: 0x00, cmdParmChkTimout: 0xFF);
-                    spiApiResponse response = _api.WriteCmdFifoData(sigmaProgramWriteOptions, address, new byte[] { }, true, true);
+                    SQspiCommandParameters setLockBitCommand = new SQspiCommandParameters("Set Lock Bit", _writeCommand, 1, 1, 1, 4, preBuffer: 0, postBuffer: 0, cmdParmChkStart: 0x05, cmdParmChkMask: 6, cmdParmChkValue: 0xFC, cmdParmChkCompare: 0x00, cmdParmChkTimout: 0xFF);
+                    spiApiResponse response = _api.WriteCmdFifoData(setLockBitCommand, address, new byte[] { }, true, true);
                     if (response.Fail)
                         throw new ViperException(ErrorCodes.WriteFail, $" Failed to write Lock Bit At Address {address:X2}- Status:0x{response.ResponseValue:X8} - {response.ResponseString}");
                 }

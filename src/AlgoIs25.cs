@@ -144,8 +144,7 @@ namespace AlgoDallariaIs25
                 BankAddressRegisterMask = BankAddressRegisterMask,
                 StatusRegisterMask = 0x000000FC // Hex value = 11111100 // - See[1])
             };
-            System.Collections.Generic.IDictionary<string, string> flashParams =
-                new System.Collections.Generic.Dictionary<string, string>();
+            IDictionary<string, string> flashParams = new Dictionary<string, string>();
             
             // Creating standard operations
             FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashParams, FpgaApiV04, Parameters,
@@ -288,8 +287,7 @@ namespace AlgoDallariaIs25
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            var val = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-            return val;
+            return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
         }
         // Achieving the same results as store virtual size
         // This function translates which bits in information row should be set based on what region files are selected

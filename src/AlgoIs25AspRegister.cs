@@ -60,7 +60,7 @@ namespace AlgoDallariaIs25
         {
             // OP, before writing to register, read back Register
             SQspiCommandParameters readRegisterParameters =
-                new SQspiCommandParameters("Read Advanced Sector Protection Register", (uint)_readAspRegCommand, 1, 1, 1);
+                new SQspiCommandParameters("Read Advanced Sector Protection Register", _readAspRegCommand, 1, 1, 1);
 
             // This read supplies value[1], so the second ASP byte is written back unchanged. A
             // failed read stops the step before anything is written.
@@ -73,7 +73,7 @@ namespace AlgoDallariaIs25
                 case JobOperation.Program: //PA_Write
 
                     SQspiCommandParameters writeRegisterParameters =
-                        new SQspiCommandParameters("Write Advanced Sector Protection Register", (uint)_writeAspRegCommand,
+                        new SQspiCommandParameters("Write Advanced Sector Protection Register", _writeAspRegCommand,
                             1, 1, 1, 0, 0, 0,
                             5, 6, uint.MaxValue - 1, 0,
                             uint.MaxValue);
@@ -109,7 +109,7 @@ namespace AlgoDallariaIs25
 
                 case JobOperation.None: //PA_Read
                     SQspiCommandParameters readthenPrintRegisterParameters =
-                     new SQspiCommandParameters("Read Advanced Sector Protection Register", (uint)_readAspRegCommand, 1, 1, 1);
+                     new SQspiCommandParameters("Read Advanced Sector Protection Register", _readAspRegCommand, 1, 1, 1);
 
                     status = _api.ReadDataFifo(readthenPrintRegisterParameters, 0, 1, 1, out var getvalue);
                     if (status.Fail)
@@ -122,7 +122,7 @@ namespace AlgoDallariaIs25
         private void VerifyAspRegister()
         {
             SQspiCommandParameters readRegisterParameters =
-                             new SQspiCommandParameters("Read Advanced Sector Protection Register", (uint)_readAspRegCommand, 1, 1, 1);
+                             new SQspiCommandParameters("Read Advanced Sector Protection Register", _readAspRegCommand, 1, 1, 1);
 
             var status2 = _api.ReadDataFifo(readRegisterParameters, 0, 1, 2, out var value2);
 

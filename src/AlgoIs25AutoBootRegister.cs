@@ -50,7 +50,7 @@ namespace AlgoDallariaIs25
         public void Run()
         {
             SQspiCommandParameters readRegisterParameters =
-                new SQspiCommandParameters("Read AutoBoot Register", (uint)_readRegisterCommand, 1, 1, 1);
+                new SQspiCommandParameters("Read AutoBoot Register", _readRegisterCommand, 1, 1, 1);
 
             // A failed read stops the step before the value is stored.
             spiApiResponse status = _api.ReadDataFifo(readRegisterParameters, 0, 1, 4, out var value);
@@ -68,7 +68,7 @@ namespace AlgoDallariaIs25
 
                     // Configuring write parameters for OP Writing to AutoBoot Register 
                     SQspiCommandParameters writeRegisterParameters =
-                        new SQspiCommandParameters("Write AutoBoot Register", (uint)_writeRegisterCommand, 1, 1, 1, 0, 0, 0,
+                        new SQspiCommandParameters("Write AutoBoot Register", _writeRegisterCommand, 1, 1, 1, 0, 0, 0,
                             5, 6, uint.MaxValue - 1, 0,
                             uint.MaxValue);
 
@@ -99,7 +99,7 @@ namespace AlgoDallariaIs25
                 case JobOperation.None: // Read
 
                     SQspiCommandParameters readthenPrintRegisterParameters =
-                        new SQspiCommandParameters("Read AutoBoot Register", (uint)_readRegisterCommand, 1, 1, 1);
+                        new SQspiCommandParameters("Read AutoBoot Register", _readRegisterCommand, 1, 1, 1);
 
            
                     status = _api.ReadDataFifo(readthenPrintRegisterParameters, 0, 1, 4, out var getValue);
@@ -117,7 +117,7 @@ namespace AlgoDallariaIs25
         private void VerifyAutoBootRegister()
         {
             SQspiCommandParameters readRegisterParameters = new SQspiCommandParameters("Read AutoBoot Register",
-                (uint)_readRegisterCommand, 1, 1, 1);
+                _readRegisterCommand, 1, 1, 1);
 
             var status2 = _api.ReadDataFifo(readRegisterParameters, 0, 1, 4, out var value2);
 

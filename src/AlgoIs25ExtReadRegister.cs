@@ -58,7 +58,7 @@ public class AlgoIs25ExtReadRegister : IRun, IOperation
                 // Only the command code and name differ from the function-register write, which
                 // uses the same parameter set.
                 SQspiCommandParameters writeCmd = new SQspiCommandParameters("Write Extended Read Register",
-                    (uint)_writeRegisterCommand, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0x00000000, 0xFFFFFFFF);
+                    _writeRegisterCommand, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0x00000000, 0xFFFFFFFF);
                 var writeResp = _api.WriteCmdFifoData(writeCmd, 0, new byte[] { ExtReadReg }, true);
                 if (writeResp.Fail)
                 {
@@ -66,7 +66,7 @@ public class AlgoIs25ExtReadRegister : IRun, IOperation
                 }
 
                 SQspiCommandParameters readCmd =
-                    new SQspiCommandParameters("Read Extended Read Register", (uint)_readRegisterCommand);
+                    new SQspiCommandParameters("Read Extended Read Register", _readRegisterCommand);
                 spiApiResponse readResponse = _api.ReadDataFifo(readCmd, 0, 1, 1, out byte[] bytesOut);
                 if (readResponse.Fail)
                 {
@@ -90,7 +90,7 @@ public class AlgoIs25ExtReadRegister : IRun, IOperation
                 break;
             case JobOperation.Verify:
                 SQspiCommandParameters vreadCmd =
-                    new SQspiCommandParameters("Read Extended Read Register", (uint)_readRegisterCommand);
+                    new SQspiCommandParameters("Read Extended Read Register", _readRegisterCommand);
                 spiApiResponse vreadResponse = _api.ReadDataFifo(vreadCmd, 0, 1, 1, out byte[] bytesIn);
                 if (vreadResponse.Fail)
                 {
@@ -113,7 +113,7 @@ public class AlgoIs25ExtReadRegister : IRun, IOperation
             case JobOperation.None:
 
                 SQspiCommandParameters rreadCmd =
-                    new SQspiCommandParameters("Read Extended Read Register", (uint)_readRegisterCommand);
+                    new SQspiCommandParameters("Read Extended Read Register", _readRegisterCommand);
                 spiApiResponse rreadResponse = _api.ReadDataFifo(rreadCmd, 0, 1, 1, out byte[] bytes);
                 if (rreadResponse.Fail)
                 {

@@ -50,7 +50,7 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
     {
         // Every job first reads the register to record its value before any write. The same
         // byte is read again below.
-        var cmd = new SQspiCommandParameters("Read Function Register", (uint)_readRegisterCommand);
+        var cmd = new SQspiCommandParameters("Read Function Register", _readRegisterCommand);
         var readResponse = _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytesIn);
         if (readResponse.Fail)
         {
@@ -63,7 +63,7 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
         {
             case JobOperation.Program:
                 SQspiCommandParameters writeCommand = new SQspiCommandParameters("Write Function Register",
-                    (uint)_writeRegisterCommand, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0x00000000, 0xFFFFFFFF);
+                    _writeRegisterCommand, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0x00000000, 0xFFFFFFFF);
 
                 var writeResponse = _api.WriteCmdFifoData(writeCommand, 0, new byte[] { FunctionReg }, true);
                 if (writeResponse.Fail)
@@ -81,7 +81,7 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
                 break;
             case JobOperation.None:
 
-                cmd = new SQspiCommandParameters("Read Function Register", (uint)_readRegisterCommand);
+                cmd = new SQspiCommandParameters("Read Function Register", _readRegisterCommand);
                 readResponse = _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] bytes);
                 if (readResponse.Fail)
                 {

@@ -26,8 +26,8 @@ namespace AlgoDallariaIs25
         /// Opcodes for reading and writing the two-byte protection register. The read and the write
         /// must use the same byte layout.
         /// </summary>
-        private byte _readAspRegCommand = (byte)0x2B;
-        private byte _writeAspRegCommand = (byte)0x2F;
+        private byte _readAspRegCommand = 0x2B;
+        private byte _writeAspRegCommand = 0x2F;
 
         /// <summary>
         /// The enum values are the raw byte written to and compared against the second register
@@ -187,8 +187,7 @@ namespace AlgoDallariaIs25
         /// </summary>
         public bool Validate(Collection<DriverValidationError> errors)
         {
-            var failed = false;
-            return failed;
+            return false;
         }
 
         public virtual bool Test(Collection<DriverValidationError> errors)

@@ -250,7 +250,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
                         PreRegionOperations[(int)AlgoIs25OperationIndices.CheckLockedInfoRegions]));
                     operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle,
                         PreRegionOperations[(int)AlgoIs25OperationIndices.StatusRegisterLv]));
-                };
+                }
 
                 int jobBceProcess = Convert.ToInt32(JobBceProcessEnum);
                 // The value 4 is the blank check selection, compared here as a raw number rather

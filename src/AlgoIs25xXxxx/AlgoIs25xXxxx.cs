@@ -24,7 +24,6 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             Name = "DALLARIA IS25xXxxx support";
             DriverFeature = "Unique ID, Status Register, Configuration Register, Password, Sector Protection Security Register, Lock Bit Security Register, Protection Management Register, OTP Array Control Byte";
             Keywords = "Serial IS25 NOR Flash";
-            Manufacturer = ManufacturerList.Dallaria;
             AlgoTypeVersion = 1;
             Version = 1;
             AlgoFlavor = 0;
@@ -366,11 +365,10 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             var operations = new Queue<DriverOperation>();
-            var jobProcessEnum = Convert.ToInt32(JobProcessEnum);
 
             if (type == ExecutionFlowType.JobProcess)
             {
-                Parameters.JobOperation = ((DataIO.Viper.DriverInterface.Driver.JobProcessOption)jobProcessEnum == DataIO.Viper.DriverInterface.Driver.JobProcessOption.Program) ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = JobProcessEnum == JobProcessOption.Program ? JobOperation.Program : JobOperation.Verify;
 
                 operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[0]));
                 operations.Enqueue(new DriverOperation(DriverOperationType.OperationSingle, PreRegionOperations[6]));

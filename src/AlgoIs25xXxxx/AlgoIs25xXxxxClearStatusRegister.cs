@@ -62,7 +62,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx {
 			}
 			// Bits 0 and 1 of the read-back are masked to 0 before comparing. Only bits 7 to 2 are
 			// checked. For example, if 0x00 is written, a read of 0x03 passes and 0x04 fails.
-			if(_clearValue != (byte)((readData[0] & 0b11111100))) {
+			if(_clearValue != (readData[0] & 0b11111100)) {
 				// The message shows the raw byte, including the masked bits. So a reported actual
 				// value can differ from the expected one only in bits 0 and 1 and still not be the
 				// cause of the failure.

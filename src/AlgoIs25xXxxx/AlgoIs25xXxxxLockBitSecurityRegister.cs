@@ -90,7 +90,7 @@ namespace AlgoDallariaIs25.AlgoIs25xXxxx
             int readFromMasterFlag = 0;
             // Program writes the bits and then reads them back, and Verify only checks them. None
             // only summarises, and any other operation does nothing.
-            switch ((JobOperation)_parms.JobOperation)
+            switch (_parms.JobOperation)
             {
                 case JobOperation.Program:
                     ProgramLockBits();

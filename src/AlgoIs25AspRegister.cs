@@ -91,9 +91,8 @@ namespace AlgoDallariaIs25
                             $"Failed to Write Advanced Sector Protection Register - {sapiResponse.ResponseString}");
                     }
 
-                    // 0xFB is PasswordProtectionMode; only that choice changes the reported
-                    // password state.
-                    if ((byte)ProtectionTypeSelection == 0xFB)
+                    // Only PasswordProtectionMode changes the reported password state.
+                    if (ProtectionTypeSelection == ProtectionType.PasswordProtectionMode)
                     {
                         _parms.PasswordProtected = "Password is Protected";
                     }

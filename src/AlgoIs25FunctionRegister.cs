@@ -98,7 +98,7 @@ public class AlgoIs25FunctionRegister : IRun, IOperation
 
     void VerifyFunctionRegister()
     {
-        SQspiCommandParameters readCommand = new SQspiCommandParameters("Read Function Register", 0x48);
+        SQspiCommandParameters readCommand = new SQspiCommandParameters("Read Function Register", _readRegisterCommand);
         var readResponse = _api.ReadDataFifo(readCommand, 0, 1, 1, out byte[] bytes);
         if (readResponse.Fail)
         {

@@ -48,7 +48,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             byte infoRowProgrammingEnabled = _parms.Ref.InformationRowDataFlags;
 
             // Read Status Register 2
-            SQspiCommandParameters command = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 1, 1);
+            SQspiCommandParameters command = new SQspiCommandParameters("Read Status Register 2", DALLARIA_IS25_Commands.Read_Status_Register2, 1, 1, 1);
             byte[] buffer;
             spiApiResponse readStatus = _api.ReadDataFifo(command, 0, 1, 1, out buffer);
             if (readStatus.Fail)

@@ -55,7 +55,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
         public void Run()
         {
             // Write The Status Register 1
-            SQspiCommandParameters command = new SQspiCommandParameters("Write Status Register 1", 0x01, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
+            SQspiCommandParameters command = new SQspiCommandParameters("Write Status Register 1", DALLARIA_IS25_Commands.Wr_Status_Reg1, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
             spiApiResponse response = _api.WriteCmdFifoData(command, 0, new[] { _clearValue1 }, true, true);
             if (response.Fail)
             {
@@ -63,7 +63,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             }
 
             // Verify the Status Register 1
-            command = new SQspiCommandParameters("Read Status Register 1", 0x05, 1, 1, 1);
+            command = new SQspiCommandParameters("Read Status Register 1", DALLARIA_IS25_Commands.Rd_Status_Reg1, 1, 1, 1);
             byte[] buffer;
             response = _api.ReadDataFifo(command, 0, 1, 1, out buffer);
             if (response.Fail)
@@ -78,7 +78,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             }
 
             // Write The Status Register 2
-            command = new SQspiCommandParameters("Write Status Register 2", 0x31, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
+            command = new SQspiCommandParameters("Write Status Register 2", DALLARIA_IS25_Commands.Write_Status_Register2, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
             response = _api.WriteCmdFifoData(command, 0, new[] { _clearValue2 }, true, true);
             if (response.Fail)
             {
@@ -86,7 +86,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             }
 
             // Verify the Status Register 2
-            command = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 1, 1);
+            command = new SQspiCommandParameters("Read Status Register 2", DALLARIA_IS25_Commands.Read_Status_Register2, 1, 1, 1);
             byte[] buffer2;
             response = _api.ReadDataFifo(command, 0, 1, 1, out buffer2);
             if (response.Fail)
@@ -101,7 +101,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             }
 
             // Write The Status Register 3
-            command = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
+            command = new SQspiCommandParameters("Write Status Register 3", DALLARIA_IS25_Commands.Wr_Status_Reg3, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFF_FFFE, 0, 0xFFFF_FFFF);
             response = _api.WriteCmdFifoData(command, 0, new[] { _clearValue3 }, true, true);
             if (response.Fail)
             {
@@ -109,7 +109,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
             }
 
             // Verify the Status Register 3
-            command = new SQspiCommandParameters("Read Status Register 2", 0x15, 1, 1, 1);
+            command = new SQspiCommandParameters("Read Status Register 2", DALLARIA_IS25_Commands.Read_Status_Register3, 1, 1, 1);
             byte[] buffer3;
             response = _api.ReadDataFifo(command, 0, 1, 1, out buffer3);
             if (response.Fail)

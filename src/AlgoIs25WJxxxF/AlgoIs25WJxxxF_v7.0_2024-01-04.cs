@@ -253,9 +253,7 @@ namespace AlgoDallariaIs25.AlgoIs25WJxxxF
                 }
 
                 int jobBceProcess = Convert.ToInt32(JobBceProcessEnum);
-                // The value 4 is the blank check selection, compared here as a raw number rather
-                // than through the enum.
-                if (jobBceProcess == 4) // Blank Check
+                if (jobBceProcess == (int)JobBceProcessOption.BlankCheckEraseProgramVerifyProtect) // Blank Check
                 {
                     operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
